@@ -1,0 +1,4 @@
+namespace Fortress.Buildings
+{
+    public enum BuildingCategory { Attack, Defense, Support, Expansion }
+}

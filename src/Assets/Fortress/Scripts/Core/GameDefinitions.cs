@@ -1,0 +1,4 @@
+namespace Fortress.Core
+{
+    public enum GameState { Boot, Running, Paused, GameOver, Victory }
+}

@@ -1,0 +1,4 @@
+namespace Fortress.Enemies
+{
+    public enum EnemyRole { Raider, Healer, Tank, Booster }
+}

@@ -1,0 +1,4 @@
+namespace Fortress.Waves
+{
+    public enum WaveArchetype { Mixed, Swarm, Fast, Heavy, Ranged, Air }
+}

@@ -1,0 +1,4 @@
+namespace Fortress.Waves
+{
+    public enum WavePhase { Idle, Preparing, Spawning, Clearing }
+}
