@@ -207,11 +207,11 @@ namespace Fortress.Combat
                 health,
                 actual,
                 damageType == DamageType.Fire ? CannonElement.Fire
-                    : damageType == DamageType.Energy ? CannonElement.Energy
+                    : damageType == DamageType.Energy ? CannonElement.Lightning
                     : CannonElement.Physical);
             Fortress.Audio.FortressAudio.Impact(
                 damageType == DamageType.Fire ? CannonElement.Fire
-                    : damageType == DamageType.Energy ? CannonElement.Energy
+                    : damageType == DamageType.Energy ? CannonElement.Lightning
                     : CannonElement.Physical,
                 point);
         }

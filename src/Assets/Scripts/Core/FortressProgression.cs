@@ -82,7 +82,7 @@ public sealed class FortressProgression : MonoBehaviour
         Fortress.Waves.WaveManager waves = FindAnyObjectByType<Fortress.Waves.WaveManager>();
         AddScore(CompletedWaveCount(
             waves ? waves.WaveNumber : 0,
-            waves ? waves.Phase : Fortress.Waves.WavePhase.Inactive));
+            waves ? waves.Phase : Fortress.Waves.WavePhase.Idle));
         scoreRecorded = true;
         PlayerPrefs.Save();
     }

@@ -82,15 +82,15 @@ namespace Fortress.UI
             Action<VisualElement> Register = null;
             Register = element => {
                 element.RegisterCallback<PointerEnterEvent>(evt => {
-                    if (evt.pointerType != PointerType.Touch) Show(element, false);
+                    if (evt.pointerType != UnityEngine.UIElements.PointerType.touch) Show(element, false);
                 }, TrickleDown.NoTrickleDown);
                 element.RegisterCallback<PointerLeaveEvent>(evt => {
-                    if (evt.pointerType != PointerType.Touch && owner == element) Hide();
+                    if (evt.pointerType != UnityEngine.UIElements.PointerType.touch && owner == element) Hide();
                 }, TrickleDown.NoTrickleDown);
                 element.RegisterCallback<FocusInEvent>(_ => Show(element, false), TrickleDown.NoTrickleDown);
                 element.RegisterCallback<FocusOutEvent>(_ => { if (owner == element) Hide(); }, TrickleDown.NoTrickleDown);
                 element.RegisterCallback<PointerDownEvent>(evt => {
-                    if (evt.pointerType != PointerType.Touch) return;
+                    if (evt.pointerType != UnityEngine.UIElements.PointerType.touch) return;
                     var candidate = evt.target as VisualElement;
                     while (candidate != null && candidate != element && !(candidate is Button)) candidate = candidate.parent;
                     Show(candidate is Button && !string.IsNullOrWhiteSpace(candidate.tooltip) ? candidate : element, true);

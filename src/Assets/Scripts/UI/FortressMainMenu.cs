@@ -134,8 +134,8 @@ namespace Fortress.UI
             if (homeLayout != null)
             {
                 homeLayout.style.flexDirection = phonePortrait ? FlexDirection.Column : FlexDirection.Row;
-                homeHero.style.flexBasis = phonePortrait ? new StyleLength(StyleKeyword.Auto) : new StyleLength(0);
-                homeActions.style.flexBasis = phonePortrait ? new StyleLength(StyleKeyword.Auto) : new StyleLength(0);
+                homeHero.style.flexBasis = phonePortrait ? new StyleLength(StyleKeyword.Auto) : new StyleLength(0f);
+                homeActions.style.flexBasis = phonePortrait ? new StyleLength(StyleKeyword.Auto) : new StyleLength(0f);
                 homeHero.style.marginRight = phonePortrait ? 0 : 44;
                 homeHero.style.marginBottom = phonePortrait ? 12 : 0;
                 homeActions.style.maxWidth = phonePortrait ? new StyleLength(StyleKeyword.None) : new StyleLength(440);

@@ -68,7 +68,7 @@ namespace Fortress.Voxel
                 {
                     hasEmissive |= color.a > 1f;
                     Vector3 origin = new Vector3(2f + index++ * .2f, 2f, 2f);
-                    VoxelDebris.Emit(origin, color, Vector3.up, .14f, 1.4f, permanent: true);
+                    VoxelDebris.Emit(origin, color, Vector3.up, .14f, 1.4f, persistent: true);
                     UnityEngine.Object.FindFirstObjectByType<VoxelRemains>().Add(origin, color, .14f);
                 }
                 check(hasEmissive, "Enemy debris fixture includes real glowing eyes and role badges");

@@ -60,7 +60,7 @@ namespace Fortress.Voxel
                     foreach (Enemy other in EnemyRegistry.Enemies)
                         if (other != null && other != target && other.IsAlive) near.Add(other);
 
-                DamageType type = element == CannonElement.Fire ? DamageType.Fire : element == CannonElement.Physical ? DamageType.Physical : DamageType.Energy;
+                DamageType type = element == CannonElement.Fire ? DamageType.Fire : element == CannonElement.Physical ? DamageType.Piercing : DamageType.Energy;
                 if (status != null)
                 {
                     if (element == CannonElement.Ice) status.slowTime = 2f;

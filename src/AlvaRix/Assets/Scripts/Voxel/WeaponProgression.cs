@@ -115,7 +115,7 @@ namespace Fortress.Voxel
                     Vector3 landing=next.transform.position;
                     float amount=damage* (weapon.Pattern==WeaponPattern.Chain ? Mathf.Pow(weapon.SecondaryMultiplier,index+1) : weapon.SecondaryMultiplier);
                     Health health=next.HealthComponent; var model=next.GetComponent<VoxelEnemy>(); if(model!=null)model.ImpactDirection=direction;
-                    DefenseDamageStatistics.Apply(health, DamageRules.CalculateDamage(amount, element==CannonElement.Fire?DamageType.Fire:element==CannonElement.Physical?DamageType.Physical:DamageType.Magic, health.ArmorType), element);
+                    DefenseDamageStatistics.Apply(health, DamageRules.CalculateDamage(amount, element==CannonElement.Fire?DamageType.Fire:element==CannonElement.Physical?DamageType.Piercing:DamageType.Energy, health.ArmorType), element);
                     Color color=VoxelBalance.Current.Spec(element).color;
                     if(weapon.Pattern==WeaponPattern.Chain||weapon.Pattern==WeaponPattern.MultiTarget||weapon.Pattern==WeaponPattern.Pierce)
                         VoxelDebris.Beam(source+Vector3.up*.8f,landing+Vector3.up*.8f,color);

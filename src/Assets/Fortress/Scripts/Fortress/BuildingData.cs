@@ -46,7 +46,7 @@ namespace Fortress.Buildings
         [SerializeField] BuildingCategory category;
 
         [Header("Combat")]
-        [SerializeField] DamageType damageType = DamageType.Physical;
+        [SerializeField] DamageType damageType = DamageType.Piercing;
         [SerializeField] float damage = 10f;
         [SerializeField] float range = 8f;
         [SerializeField] float fireInterval = 0.8f;

@@ -6,7 +6,7 @@ namespace Fortress.Voxel
     public enum VoxelBuildingKind { Wall, Forge, Cannon, Core }
 
     public enum CannonElement { Physical, Fire, Ice, Poison, Lightning }
-    public enum FortressPerk { BlueprintReserve, ForgeEfficiency, Overcharge }
+    public enum FortressPerk { BlueprintReserve, ForgeEfficiency, Overcharge, None = -1 }
     public enum SurvivorUpgrade { Thorns, Plating, Regeneration, PoisonShell, FrostShell, LeechShell, Income, Bounty, Power, Haste }
     public enum WeaponPattern { Elemental, Splash, Chain, Pierce, MultiTarget }
 

@@ -48,7 +48,7 @@ namespace Fortress.Voxel
         public static VoxelMesh Build(Selection parts, bool heavy, bool runner, EnemyRole role)
         {
             heavy |= role == EnemyRole.Tank;
-            var m = new VoxelMesh(center: 0.14f);
+            var m = new VoxelMesh(step: 0.14f);
             Color skin = heavy ? VoxelPalette.Hex("997B9F") : VoxelPalette.Hex("87AD68");
             Color light = Color.Lerp(skin, VoxelPalette.Stone, 0.35f);
             Color dark = VoxelPalette.Dark;
@@ -167,7 +167,7 @@ namespace Fortress.Voxel
 
         static void RoleBadge(VoxelMesh v, EnemyRole role)
         {
-            if (role == EnemyRole.Base) return;
+            if (role == EnemyRole.Raider) return;
             Color signal = role == EnemyRole.Healer ? VoxelPalette.Hex("EDA7CF")
                 : role == EnemyRole.Tank ? VoxelPalette.Hex("7BBAF0")
                 : VoxelPalette.Hex("F2C866");

@@ -87,7 +87,7 @@ public readonly struct BuildingSnapshot
     public static BuildingSnapshot FromOffer(BuildingData data, int seed, float heightMultiplier, int heightLevel)
     {
         if (data == null) return default;
-        if (data.Category == BuildingCategory.Weapon && seed != 0)
+        if (data.Category == BuildingCategory.Attack && seed != 0)
         {
             CannonRoll roll = new CannonRoll(seed);
             WeaponSpec weapon = WeaponCatalog.ForUnlocked(seed, roll.Element);
