@@ -44,7 +44,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Mouse : Pointer
     {
-        public static Mouse current { get; } = new Mouse();
+        public static new Mouse current { get; } = new Mouse();
         public ButtonControl leftButton => press;
         public ButtonControl rightButton { get; } = new ButtonControl();
         internal override void Latch() { base.Latch(); rightButton.Latch(); }

@@ -41,7 +41,7 @@ namespace UnityEngine
         /// <summary>Clears everything the engine holds, so that a test can boot again in the same process.</summary>
         public static void Reset()
         {
-            foreach (var go in objects.ToList()) if (go.transform.parent == null) DestroyNow(go, false);
+            foreach (var go in objects.ToList()) if (!go.destroyed && go.transform.parent == null) DestroyNow(go);
             objects.Clear();
             pendingDestroys.Clear();
             pendingSceneLoad = false;
@@ -53,6 +53,7 @@ namespace UnityEngine
             InputSystem.StandInInput.Reset();
             UIElements.ScheduledItem.Clear();
             Random.InitState(Environment.TickCount);
+            PlayerPrefs.Reload();
         }
 
         static void RunInitializers(RuntimeInitializeLoadType phase)
@@ -275,23 +276,22 @@ namespace UnityEngine
             foreach (var (target, _) in due) if (target) DestroyNow(target);
         }
 
-        internal static void DestroyNow(Object obj) => DestroyNow(obj, true);
-        static void DestroyNow(Object obj, bool notify)
+        internal static void DestroyNow(Object obj)
         {
             switch (obj)
             {
                 case GameObject go:
-                    foreach (Transform child in go.transform) DestroyNow(child.gameObject, notify);
-                    foreach (var c in go.components.ToList()) DestroyComponent(c, notify);
+                    foreach (Transform child in go.transform) DestroyNow(child.gameObject);
+                    foreach (var c in go.components.ToList()) DestroyComponent(c);
                     go.destroyed = true;
                     go.transform.parent?.children.Remove(go.transform);
                     objects.Remove(go);
                     break;
                 case Transform t:
-                    DestroyNow(t.gameObject, notify);
+                    DestroyNow(t.gameObject);
                     break;
                 case Component c:
-                    DestroyComponent(c, notify);
+                    DestroyComponent(c);
                     c.owner?.components.Remove(c);
                     break;
                 default:
@@ -300,10 +300,10 @@ namespace UnityEngine
             }
         }
 
-        static void DestroyComponent(Component c, bool notify)
+        static void DestroyComponent(Component c)
         {
             if (c.destroyed) return;
-            if (notify && c is MonoBehaviour b)
+            if (c is MonoBehaviour b)
             {
                 if (b.enabledNotified) { b.enabledNotified = false; Message(b, "OnDisable"); }
                 if (b.awoken) Message(b, "OnDestroy");
@@ -373,7 +373,7 @@ namespace UnityEngine
         {
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)))
+                    if (!f.IsInitOnly && (f.Attributes & FieldAttributes.NotSerialized) == 0 && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)))
                         yield return f;
         }
 
