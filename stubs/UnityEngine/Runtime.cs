@@ -15,7 +15,7 @@ namespace UnityEngine
         public const float FrameStep = 1f / 60f;
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<(Object target, float time)> pendingDestroys = new List<(Object, float)>();
-        static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<(Type, string, int), MethodInfo> messageCache = new Dictionary<(Type, string, int), MethodInfo>();
         static Action sceneBuilder;
         static Assembly[] scriptAssemblies = Array.Empty<Assembly>();
         static int suspended;
@@ -89,16 +89,17 @@ namespace UnityEngine
             if (QuitRequested) return false;
             Time.Advance();
             InputSystem.StandInInput.BeginFrame();
-            foreach (var b in Behaviours().Where(b => !b.started && b.isActiveAndEnabled).ToList())
+            var live = Behaviours();
+            foreach (var b in live)
             {
                 if (b.started || !b.isActiveAndEnabled) continue;
                 b.started = true;
                 if (Message(b, "Start") is IEnumerator routine) StartCoroutine(b, routine);
             }
-            foreach (var b in Behaviours().ToList()) if (b.started && b.isActiveAndEnabled) Message(b, "Update");
-            foreach (var b in Behaviours().Where(b => b.coroutines.Count > 0).ToList()) ResumeCoroutines(b);
+            foreach (var b in live) if (b.started && b.isActiveAndEnabled) Message(b, "Update");
+            foreach (var b in live) if (b.coroutines.Count > 0) ResumeCoroutines(b);
             UIElements.ScheduledItem.RunDue();
-            foreach (var b in Behaviours().ToList()) if (b.started && b.isActiveAndEnabled) Message(b, "LateUpdate");
+            foreach (var b in live) if (b.started && b.isActiveAndEnabled) Message(b, "LateUpdate");
             FlushDestroys();
             if (pendingSceneLoad) { pendingSceneLoad = false; LoadSceneNow(); }
             return !QuitRequested;
@@ -114,7 +115,7 @@ namespace UnityEngine
         /// <summary>Sends an application message (OnApplicationFocus, OnApplicationPause) to every live behaviour.</summary>
         public static void Broadcast(string message, params object[] args)
         {
-            foreach (var b in Behaviours().ToList()) if (b.isActiveAndEnabled) Message(b, message, args);
+            foreach (var b in Behaviours()) if (b.isActiveAndEnabled) Message(b, message, args);
         }
 
         internal static void Quit(int exitCode)
@@ -125,10 +126,27 @@ namespace UnityEngine
             QuitRequested = true;
         }
 
-        static IEnumerable<MonoBehaviour> Behaviours() => objects
-            .Where(go => !go.destroyed && go.activeInHierarchy)
-            .SelectMany(go => go.components.OfType<MonoBehaviour>())
-            .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0);
+        static readonly Dictionary<Type, int> executionOrder = new Dictionary<Type, int>();
+        static int OrderOf(MonoBehaviour b)
+        {
+            Type type = b.GetType();
+            if (!executionOrder.TryGetValue(type, out int order))
+                executionOrder[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return order;
+        }
+
+        /// <summary>The behaviours of active objects, in execution order, then in order of creation.</summary>
+        static List<MonoBehaviour> Behaviours()
+        {
+            var live = new List<MonoBehaviour>();
+            for (int i = 0; i < objects.Count; i++)
+            {
+                var go = objects[i];
+                if (go.destroyed || !go.activeInHierarchy) continue;
+                foreach (var c in go.components) if (c is MonoBehaviour b) live.Add(b);
+            }
+            return live.OrderBy(OrderOf).ToList();
+        }
 
         // ---- Objects and components ----
         internal static void Register(GameObject go) => objects.Add(go);
@@ -183,18 +201,19 @@ namespace UnityEngine
 
         internal static IEnumerable<T> FindObjects<T>(bool includeInactive)
         {
-            foreach (var go in objects.ToList())
+            for (int i = 0; i < objects.Count; i++)
             {
+                var go = objects[i];
                 if (go.destroyed || go.IsTemplate || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (go is T self) { yield return self; continue; }
-                foreach (var c in go.components.ToList()) if (c is T t) yield return t;
+                for (int j = 0; j < go.components.Count; j++) if (go.components[j] is T t) yield return t;
             }
         }
 
         // ---- Messages ----
         public static object Message(Object target, string name, params object[] args)
         {
-            var key = (target.GetType(), name + args.Length);
+            var key = (target.GetType(), name, args.Length);
             if (!messageCache.TryGetValue(key, out var method))
             {
                 for (Type t = target.GetType(); t != null && method == null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
@@ -203,9 +222,10 @@ namespace UnityEngine
                 messageCache[key] = method;
             }
             if (method == null) return null;
-            object result = null;
-            Call(() => result = method.Invoke(target, args));
-            return result;
+            try { return method.Invoke(target, args); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            catch (Exception e) { Debug.LogException(e); }
+            return null;
         }
 
         static void Call(Action action)

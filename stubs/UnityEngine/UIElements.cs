@@ -651,22 +651,33 @@ namespace UnityEngine.UIElements
 
     public static class UQueryExtensions
     {
-        static void Collect<T>(VisualElement e, string name, string[] classes, List<T> found) where T : VisualElement
+        static bool Matches(VisualElement e, string name, string[] classes)
         {
-            if (e is T t && (name == null || e.name == name) && classes.All(c => c == null || e.ClassListContains(c))) found.Add(t);
-            foreach (var child in e.HierarchyChildren) Collect(child, name, classes, found);
+            if (name != null && e.name != name) return false;
+            foreach (var c in classes) if (c != null && !e.ClassListContains(c)) return false;
+            return true;
         }
-        static List<T> Find<T>(VisualElement e, string name, params string[] classes) where T : VisualElement
+        static void Collect<T>(VisualElement e, string name, string[] classes, List<T> found, bool first) where T : VisualElement
+        {
+            if (e is T t && Matches(e, name, classes)) { found.Add(t); if (first) return; }
+            foreach (var child in e.HierarchyChildren)
+            {
+                Collect(child, name, classes, found, first);
+                if (first && found.Count > 0) return;
+            }
+        }
+        static List<T> Find<T>(VisualElement e, string name, string[] classes, bool first = false) where T : VisualElement
         {
             var found = new List<T>();
-            if (e != null) Collect(e, name, classes ?? Array.Empty<string>(), found);
+            if (e != null) Collect(e, name, classes ?? Array.Empty<string>(), found, first);
             return found;
         }
-        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => Find<VisualElement>(e, name, classes).FirstOrDefault();
-        public static VisualElement Q(this VisualElement e, string name = null, string className = null) => Find<VisualElement>(e, name, className).FirstOrDefault();
-        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => Find<T>(e, name, className).FirstOrDefault();
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => new UQueryBuilder<VisualElement>(Find<VisualElement>(e, name, className));
-        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => new UQueryBuilder<T>(Find<T>(e, name, className));
+        static T First<T>(VisualElement e, string name, params string[] classes) where T : VisualElement => Find<T>(e, name, classes, true).FirstOrDefault();
+        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => First<VisualElement>(e, name, classes);
+        public static VisualElement Q(this VisualElement e, string name = null, string className = null) => First<VisualElement>(e, name, className);
+        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => First<T>(e, name, className);
+        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => new UQueryBuilder<VisualElement>(Find<VisualElement>(e, name, new[] { className }));
+        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => new UQueryBuilder<T>(Find<T>(e, name, new[] { className }));
     }
 
     // ---- Panels and documents ----

@@ -1,0 +1,129 @@
+using System.Linq;
+using Fortress.Combat;
+using Fortress.Core;
+using Fortress.Enemies;
+using Fortress.UI;
+using Fortress.Voxel;
+using Fortress.Waves;
+using UnityEngine;
+using Xunit;
+
+namespace Fortress.Tests
+{
+    public class WaveTests
+    {
+        static void Check(bool ok, string label) => Assert.True(ok, label);
+
+        static GameRun StartedRun()
+        {
+            var game = new GameRun();
+            game.Do("wait 0.5", "click Начать оборону", "click tutorial-skip", "wait 0.2");
+            return game;
+        }
+
+        [Fact]
+        public void DefendedFirstWaveIsShotDownPaysItsRewardsAndTheNextBreakCountsDown()
+        {
+            using var game = StartedRun();
+            var economy = GameRun.Find<RunEconomy>();
+            var waves = GameRun.Find<WaveManager>();
+            var spawner = GameRun.Find<EnemySpawner>();
+            economy.Add(70);
+            game.Do("click offer-action-0", "tapworld 0 0 2", "wait 0.2", "click offer-action-1", "tapworld 0 0 2", "wait 0.2",
+                "click offer-action-1", "tapworld 0 0 -2", "wait 0.2");
+            int planned = waves.NextWavePlan.Count, scrap = economy.Scrap, kills = 0, spawned = 0;
+            spawner.EnemySpawned += enemy =>
+            {
+                spawned++;
+                Assert.True(Vector3.Distance(enemy.transform.position, Vector3.zero) > 15f);
+                enemy.GetComponent<Health>().Died += _ => kills++;
+            };
+
+            game.Do("click skip-break", "wait 1");
+            Assert.Equal(1, waves.WaveNumber);
+            for (int i = 0; i < 120 && waves.Phase != WavePhase.Preparing; i++) game.Do("wait 1");
+            Assert.Equal(WavePhase.Preparing, waves.Phase);
+            Assert.Equal(planned, spawned);
+            Assert.Equal(planned, kills);
+            Assert.True(economy.Scrap >= scrap + 2 * planned + VoxelBalance.Current.CompletionReward(1));
+            string ui = game.Do("wait 1", "ui");
+            Assert.Matches(@"warning-timer\] 00:1[01]", ui);
+            Assert.Contains("Начать раньше", ui);
+            Assert.True(GameRun.Find<FortressCore>().Health.CurrentHealth > 0f);
+        }
+
+        [Fact]
+        public void DirectorIntroducesRolesAtTheirWavesWithinBudget()
+        {
+            using var game = StartedRun();
+            DirectorAcceptance.Run(Check);
+        }
+
+        [Fact]
+        public void HealersPickTheMostWoundedAllyAndTanksTakeLessDamage()
+        {
+            using var game = StartedRun();
+            HealerAcceptance.Run(Check);
+            var spawner = GameRun.Find<EnemySpawner>();
+            var tank = spawner.Spawn(spawner.EnemyTypes.First(e => e.Role == EnemyRole.Tank));
+            var raider = spawner.Spawn(spawner.EnemyTypes.First(e => e.Role == EnemyRole.Raider));
+            tank.GetComponent<Health>().TakeDamage(10f);
+            raider.GetComponent<Health>().TakeDamage(10f);
+            Assert.Equal(tank.GetComponent<Health>().MaxHealth - 5.8f, tank.GetComponent<Health>().CurrentHealth, 3);
+            Assert.Equal(raider.GetComponent<Health>().MaxHealth - 10f, raider.GetComponent<Health>().CurrentHealth, 3);
+        }
+
+        [Fact]
+        public void EveryWeaponPatternHitsItsTargets()
+        {
+            using var game = StartedRun();
+            WeaponAcceptance.Run(Check);
+        }
+
+        [Fact]
+        public void BrokenSupportDropsItsCannonAsAWreckAndDamageIsCountedByElement()
+        {
+            using var game = StartedRun();
+            game.Do("click skip-break", "wait 0.2");
+            SiegeAcceptance.Run(Check);
+            DamageStatisticsAcceptance.Run(Check);
+        }
+
+        [Fact]
+        public void UndefendedCoreFallsShowsGameOverAndRestartGivesAFreshRun()
+        {
+            using var game = StartedRun();
+            game.Do("click skip-break");
+            for (int i = 0; i < 120 && GameManager.Instance.State != GameState.GameOver; i++) game.Do("wait 1");
+            Assert.Equal(GameState.GameOver, GameManager.Instance.State);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.Contains("Крепость пала", game.Do("ui"));
+
+            game.Do("click restart-button", "wait 0.5", "click Начать оборону", "wait 0.5");
+            Assert.Equal(GameState.Running, GameManager.Instance.State);
+            Assert.Equal(140, GameRun.Find<RunEconomy>().Scrap);
+            Assert.Equal(0, GameRun.Find<WaveManager>().WaveNumber);
+            Assert.DoesNotContain("Крепость пала", game.Do("ui"));
+        }
+
+        [Fact]
+        public void PauseStopsTheEnemiesAndDoubleSpeedDoublesTheirPace()
+        {
+            using var game = StartedRun();
+            game.Do("click skip-break", "wait 2");
+            Enemy enemy = EnemyRegistry.Enemies.First();
+            Vector3 start = enemy.transform.position;
+            game.Do("wait 1");
+            float normal = Vector3.Distance(start, enemy.transform.position);
+            game.Do("click pause-button");
+            start = enemy.transform.position;
+            game.Do("wait 1");
+            Assert.Equal(start, enemy.transform.position);
+            game.Do("click pause-button", "click speed-toggle");
+            start = enemy.transform.position;
+            game.Do("wait 1");
+            Assert.Equal(normal * 2f, Vector3.Distance(start, enemy.transform.position), 1);
+            TimeControlsAcceptance.Run(Check);
+        }
+    }
+}
