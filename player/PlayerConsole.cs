@@ -26,6 +26,7 @@ namespace Fortress.Player
             {
                 case "wait": StandInRuntime.Run(Number(words, 1)); break;
                 case "click": Click(rest); break;
+                case "hover": Hover(rest); break;
                 case "set": SetField(rest); break;
                 case "tap": Tap(new Vector2(Number(words, 1), Number(words, 2))); break;
                 case "point": var at = new Vector2(Number(words, 1), Number(words, 2)); StandInInput.Enqueue(() => StandInInput.SetPointer(at)); break;
@@ -39,8 +40,8 @@ namespace Fortress.Player
                     StandInInput.Enqueue(() => StandInInput.SetKey(words[1], false));
                     break;
                 case "hold":
-                    StandInInput.Enqueue(() => StandInInput.SetKey(words[1], true), Mathf.RoundToInt(Number(words, 2) / StandInRuntime.FrameStep));
-                    StandInInput.Enqueue(() => StandInInput.SetKey(words[1], false));
+                    int frames = Mathf.RoundToInt(Number(words, 2) / StandInRuntime.FrameStep);
+                    StandInInput.Enqueue(() => { StandInInput.SetKey(words[1], true); StandInInput.After(frames, () => StandInInput.SetKey(words[1], false)); });
                     break;
                 case "rdrag":
                     const int steps = 10;
@@ -49,9 +50,12 @@ namespace Fortress.Player
                     for (int i = 0; i < steps; i++) StandInInput.Enqueue(() => StandInInput.SetPointerDelta(delta));
                     StandInInput.Enqueue(() => StandInInput.SetRightButton(false));
                     break;
+                case "focus": StandInRuntime.Broadcast("OnApplicationFocus", words[1] != "0"); break;
+                case "suspend": StandInRuntime.Broadcast("OnApplicationPause", words[1] != "0"); break;
+                case "audio": PrintAudio(); break;
                 case "ui": PrintUi(); break;
                 case "world": PrintWorld(); break;
-                case "quit": QuitRead = true; return false;
+                case "quit": QuitRead = true; Application.Quit(); return false;
                 default: output.WriteLine($"unknown command: {words[0]}"); break;
             }
             return !StandInRuntime.QuitRequested;
@@ -102,6 +106,17 @@ namespace Fortress.Player
             output.WriteLine($"clicked {Describe(element)}");
         }
 
+        VisualElement hovered;
+        void Hover(string wanted)
+        {
+            var element = Find(wanted);
+            if (element == null) { output.WriteLine($"no visible, enabled element '{wanted}'"); return; }
+            hovered?.SendEvent(new PointerLeaveEvent());
+            hovered = element;
+            element.SendEvent(new PointerEnterEvent());
+            output.WriteLine($"hovering {Describe(element)}");
+        }
+
         void SetField(string rest)
         {
             int split = rest.LastIndexOf(' ');
@@ -130,6 +145,15 @@ namespace Fortress.Player
                 foreach (var (element, depth) in Visible(root, 0))
                     if (!string.IsNullOrWhiteSpace(Text(element)) || (element is Button && !string.IsNullOrEmpty(element.name)))
                         output.WriteLine(new string(' ', Math.Min(depth, 12)) + Describe(element));
+        }
+
+        int audioPrinted;
+        void PrintAudio()
+        {
+            var played = AudioSource.Played;
+            for (int i = Math.Min(audioPrinted, played.Count); i < played.Count; i++)
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0:0.00}s {1} (source volume now {2:0.##}, master {3:0.##})", played[i].time, played[i].clip, played[i].source.volume, AudioListener.volume));
+            audioPrinted = played.Count;
         }
 
         void PrintWorld()

@@ -71,13 +71,22 @@ namespace UnityEngine.InputSystem
     public static class StandInInput
     {
         static readonly Queue<(Action change, int frames)> queue = new Queue<(Action, int)>();
+        static readonly List<(Action change, int frames)> timers = new List<(Action, int)>();
         static int holding;
 
         public static void Enqueue(Action change, int frames = 1) => queue.Enqueue((change, Math.Max(1, frames)));
-        public static bool Idle => queue.Count == 0 && holding <= 1;
+        /// <summary>Applies a change that many frames from now, beside the queue (a key held while other input goes on).</summary>
+        public static void After(int frames, Action change) => timers.Add((change, frames));
 
         internal static void BeginFrame()
         {
+            for (int i = timers.Count - 1; i >= 0; i--)
+            {
+                var (change, frames) = timers[i];
+                if (frames > 1) { timers[i] = (change, frames - 1); continue; }
+                timers.RemoveAt(i);
+                change();
+            }
             if (--holding <= 0 && queue.Count > 0)
             {
                 var (change, frames) = queue.Dequeue();
@@ -91,6 +100,7 @@ namespace UnityEngine.InputSystem
         internal static void Reset()
         {
             queue.Clear();
+            timers.Clear();
             holding = 0;
             Mouse.current.press.pending = Mouse.current.rightButton.pending = false;
             Keyboard.current.ReleaseAll();

@@ -361,8 +361,8 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        /// <summary>What has played: the clip's name, the time and the volume it played at.</summary>
-        public static readonly List<(string clip, float time, float volume)> Played = new List<(string, float, float)>();
+        /// <summary>What has played: the clip's name, the time and the source that played it.</summary>
+        public static readonly List<(string clip, float time, AudioSource source)> Played = new List<(string, float, AudioSource)>();
         float startedAt = -1f;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -379,7 +379,7 @@ namespace UnityEngine
         {
             if (clip == null) return;
             startedAt = Time.unscaledTime;
-            Played.Add((clip.name, Time.unscaledTime, volume * AudioListener.volume));
+            Played.Add((clip.name, Time.unscaledTime, this));
         }
         public void Stop() => startedAt = -1f;
     }

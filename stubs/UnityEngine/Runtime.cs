@@ -54,6 +54,7 @@ namespace UnityEngine
             UIElements.ScheduledItem.Clear();
             Random.InitState(Environment.TickCount);
             PlayerPrefs.Reload();
+            AudioSource.Played.Clear();
         }
 
         static void RunInitializers(RuntimeInitializeLoadType phase)
@@ -122,6 +123,7 @@ namespace UnityEngine
         {
             if (QuitRequested) return;
             Broadcast("OnApplicationQuit");
+            PlayerPrefs.Save();
             ExitCode = exitCode;
             QuitRequested = true;
         }

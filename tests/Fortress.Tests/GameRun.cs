@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using Fortress.Core;
 using Fortress.Player;
@@ -29,6 +31,20 @@ namespace Fortress.Tests
             output.GetStringBuilder().Clear();
             foreach (string command in commands) console.Execute(command);
             return output.ToString();
+        }
+
+        /// <summary>Runs one of the game's acceptance coroutines on the frame loop, as the review mode does.</summary>
+        public static void Routine(IEnumerator routine)
+        {
+            var stack = new Stack<IEnumerator>();
+            stack.Push(routine);
+            while (stack.Count > 0)
+            {
+                if (!stack.Peek().MoveNext()) { stack.Pop(); continue; }
+                if (stack.Peek().Current is IEnumerator nested) stack.Push(nested);
+                else if (stack.Peek().Current is WaitForSecondsRealtime wait) StandInRuntime.Run(wait.seconds);
+                else StandInRuntime.Step();
+            }
         }
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
