@@ -238,50 +238,51 @@ namespace UnityEngine
         }
 
         // ---- Coroutines ----
-        sealed class Routine
+        /// <summary>A running coroutine: the stack of nested routines and when it may go on.</summary>
+        sealed class Routine : IEnumerator
         {
             public readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
             public float resumeAt;
-        }
-
-        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            var state = new Routine();
-            state.stack.Push(routine);
-            var handle = new RoutineHandle(state);
-            owner.coroutines.Add(handle);
-            Advance(owner, handle);
-        }
-
-        sealed class RoutineHandle : IEnumerator
-        {
-            public readonly Routine state;
-            public RoutineHandle(Routine state) { this.state = state; }
             public object Current => null;
             public bool MoveNext() => false;
             public void Reset() { }
         }
 
-        static void ResumeCoroutines(MonoBehaviour owner)
+        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator body)
         {
-            foreach (var handle in owner.coroutines.ToList().OfType<RoutineHandle>())
-                if (owner.coroutines.Contains(handle) && Time.realtimeSinceStartup >= handle.state.resumeAt) Advance(owner, handle);
+            var routine = new Routine();
+            routine.stack.Push(body);
+            owner.coroutines.Add(routine);
+            Advance(owner, routine);
         }
 
-        static void Advance(MonoBehaviour owner, RoutineHandle handle)
+        static void ResumeCoroutines(MonoBehaviour owner)
         {
-            var stack = handle.state.stack;
+            foreach (var routine in owner.coroutines.ToList().OfType<Routine>())
+                if (owner.coroutines.Contains(routine) && Time.realtimeSinceStartup >= routine.resumeAt) Advance(owner, routine);
+        }
+
+        static void Advance(MonoBehaviour owner, Routine routine)
+        {
+            var stack = routine.stack;
             while (stack.Count > 0)
             {
-                bool more = false;
-                Call(() => more = stack.Peek().MoveNext());
+                bool more;
+                try { more = stack.Peek().MoveNext(); }
+                catch (Exception e)
+                {
+                    // An exception ends the whole coroutine, the routines it waits on included.
+                    Debug.LogException(e);
+                    owner.coroutines.Remove(routine);
+                    return;
+                }
                 if (!more) { stack.Pop(); continue; }
                 object current = stack.Peek().Current;
                 if (current is IEnumerator nested) { stack.Push(nested); continue; }
-                handle.state.resumeAt = current is WaitForSecondsRealtime wait ? Time.realtimeSinceStartup + wait.seconds : 0f;
+                routine.resumeAt = current is WaitForSecondsRealtime wait ? Time.realtimeSinceStartup + wait.seconds : 0f;
                 return;
             }
-            owner.coroutines.Remove(handle);
+            owner.coroutines.Remove(routine);
         }
 
         // ---- Destroy ----
