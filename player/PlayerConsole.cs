@@ -88,12 +88,13 @@ namespace Fortress.Player
             _ => null,
         };
 
-        /// <summary>The first visible, enabled element whose name or text is the given one (then whose text starts with it).</summary>
+        /// <summary>The first visible, enabled element whose name or text is the given one (then whose text starts with it, then holds it).</summary>
         VisualElement Find(string wanted)
         {
             var candidates = Documents().SelectMany(root => Visible(root, 0)).Select(v => v.element).Where(e => e.enabledInHierarchy).ToList();
             return candidates.FirstOrDefault(e => e.name == wanted || Text(e)?.Trim() == wanted)
-                ?? candidates.FirstOrDefault(e => Text(e)?.Trim().StartsWith(wanted, StringComparison.Ordinal) == true);
+                ?? candidates.FirstOrDefault(e => Text(e)?.Trim().StartsWith(wanted, StringComparison.Ordinal) == true)
+                ?? candidates.FirstOrDefault(e => Text(e)?.Contains(wanted, StringComparison.Ordinal) == true);
         }
 
         void Click(string wanted)
