@@ -17,20 +17,18 @@ namespace Fortress.Tests
 {
     public class AroundTheFightTests
     {
-        static void Check(bool ok, string label) => Assert.True(ok, label);
-        static string NewFolder() => Path.Combine(Path.GetTempPath(), "fortress-test-" + Guid.NewGuid().ToString("N"));
         const string Start = "click Начать оборону";
 
         [Fact]
         public void PreparationIsSavedAndContinuedOnTheNextStartAndADamagedSaveIsRefused()
         {
-            string folder = NewFolder();
+            string folder = GameRun.NewFolder();
             try
             {
                 int scrap;
-                using (var first = new GameRun(folder))
+                using (var first = GameRun.Started(folder))
                 {
-                    first.Do("wait 0.5", Start, "click tutorial-skip", "wait 0.2", "click offer-action-0", "tapworld 0 0 2", "wait 0.2",
+                    first.Do("click offer-action-0", "tapworld 0 0 2", "wait 0.2",
                         "click offer-action-1", "tapworld 0 0 2", "wait 2");
                     scrap = GameRun.Find<RunEconomy>().Scrap;
                     first.Do("quit");
@@ -62,7 +60,7 @@ namespace Fortress.Tests
         [Fact]
         public void ClearedWavesRaiseTheProfileAndAFinishedRunEntersTheLeaderboard()
         {
-            string folder = NewFolder();
+            string folder = GameRun.NewFolder();
             try
             {
                 using (new GameRun(folder))
@@ -71,13 +69,8 @@ namespace Fortress.Tests
                     PlayerPrefs.SetInt("fortress.progress.level", 2);
                     PlayerPrefs.Save();
                 }
-                using var game = new GameRun(folder);
-                game.Do("wait 0.5", Start, "click tutorial-skip", "wait 0.2");
-                GameRun.Find<RunEconomy>().Add(70);
-                game.Do("click offer-action-0", "tapworld 0 0 2", "wait 0.2", "click offer-action-1", "tapworld 0 0 2", "wait 0.2",
-                    "click offer-action-1", "tapworld 0 0 -2", "wait 0.2", "click skip-break", "wait 1");
-                var waves = GameRun.Find<WaveManager>();
-                for (int i = 0; i < 120 && waves.Phase != WavePhase.Preparing; i++) game.Do("wait 1");
+                using var game = GameRun.Started(folder);
+                game.DefendFirstWave();
                 Assert.Equal(3, FortressProgression.Instance.Level);
                 Assert.Equal(10, FortressProgression.Instance.UnlockedWeapons);
                 Assert.Equal(3, GameRun.Find<BuildingShop>().PlayerLevel);
@@ -93,7 +86,7 @@ namespace Fortress.Tests
         [Fact]
         public void MenuPagesShowAndSettingsAreKeptAcrossStarts()
         {
-            string folder = NewFolder();
+            string folder = GameRun.NewFolder();
             try
             {
                 using (var first = new GameRun(folder))
@@ -117,7 +110,7 @@ namespace Fortress.Tests
         [Fact]
         public void TutorialFollowsWhatThePlayerDoesAndSkippingEndsItForGood()
         {
-            string folder = NewFolder();
+            string folder = GameRun.NewFolder();
             try
             {
                 using (var first = new GameRun(folder))
@@ -143,9 +136,8 @@ namespace Fortress.Tests
         [Fact]
         public void CameraTurnsAroundTheCoreSuppressesBuildingAndWidensWithTheTerritory()
         {
-            using var game = new GameRun();
-            game.Do("wait 0.5", Start, "click tutorial-skip", "wait 0.2");
-            GameRun.Routine(CameraRotationAcceptance.Run(Check));
+            using var game = GameRun.Started();
+            GameRun.Routine(CameraRotationAcceptance.Run(GameRun.Check));
             var camera = Camera.main.transform;
             Vector3 before = camera.forward;
             game.Do("click offer-action-0", "hold e 1", "tapworld 0 0 2", "wait 1.2");
@@ -165,11 +157,11 @@ namespace Fortress.Tests
         [Fact]
         public void SoundCuesAreMadeFromCodeAndPlayWithinTheVoiceLimits()
         {
-            using var game = new GameRun();
-            game.Do("wait 0.5", Start, "click tutorial-skip", "wait 0.2", "click offer-action-0", "tapworld 0 0 2", "wait 0.3");
+            using var game = GameRun.Started();
+            game.Do("click offer-action-0", "tapworld 0 0 2", "wait 0.3");
             Assert.Contains(AudioSource.Played, p => p.clip == "build");
             Assert.Contains(AudioSource.Played, p => p.clip == "ui");
-            AudioAcceptance.Run(Check);
+            AudioAcceptance.Run(GameRun.Check);
             FortressAudio.SetEffectsVolume(0f);
             int played = AudioSource.Played.Count;
             FortressAudio.Cue("ui");
@@ -179,12 +171,11 @@ namespace Fortress.Tests
         [Fact]
         public void HoveringShowsTheTooltipAndTheDamagePanelKeepsItsChoice()
         {
-            string folder = NewFolder();
+            string folder = GameRun.NewFolder();
             try
             {
-                using (var first = new GameRun(folder))
+                using (var first = GameRun.Started(folder))
                 {
-                    first.Do("wait 0.5", Start, "click tutorial-skip", "wait 0.2");
                     Assert.Contains("[Label #hud-hint] Скорость симуляции", first.Do("hover speed-toggle", "wait 0.2", "ui"));
                     Assert.Contains("damage-statistics-element-0", first.Do("click damage-statistics-toggle", "wait 0.2", "ui"));
                 }
@@ -197,8 +188,8 @@ namespace Fortress.Tests
         [Fact]
         public void LosingFocusPausesTheRunAndRegainingItResumesAsItWas()
         {
-            using var game = new GameRun();
-            game.Do("wait 0.5", Start, "click tutorial-skip", "wait 0.2", "focus 0", "wait 0.1");
+            using var game = GameRun.Started();
+            game.Do("focus 0", "wait 0.1");
             Assert.Equal(GameState.Paused, GameManager.Instance.State);
             Assert.True(AudioListener.pause);
             game.Do("focus 1", "wait 0.1");

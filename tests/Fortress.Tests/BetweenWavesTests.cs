@@ -11,14 +11,7 @@ namespace Fortress.Tests
 {
     public class BetweenWavesTests
     {
-        static void Check(bool ok, string label) => Assert.True(ok, label);
 
-        static GameRun StartedRun()
-        {
-            var game = new GameRun();
-            game.Do("wait 0.5", "click Начать оборону", "click tutorial-skip", "wait 0.2");
-            return game;
-        }
 
         /// <summary>A cannon from the shop's own prefab, restored as a checkpoint would restore it.</summary>
         static VoxelBuilding Cannon(Vector2Int cell, int seed, int level)
@@ -35,14 +28,14 @@ namespace Fortress.Tests
         [Fact]
         public void EqualCannonsMergeAutomaticallyIntoTheElevatedOne()
         {
-            using var game = StartedRun();
-            AutoMergeAcceptance.Run(Check);
+            using var game = GameRun.Started();
+            AutoMergeAcceptance.Run(GameRun.Check);
         }
 
         [Fact]
         public void ArsenalMergesAChosenPairAndRepairsAWreckForItsCost()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var economy = GameRun.Find<RunEconomy>();
             GameManager.Instance.SetPaused(true);
             var target = Cannon(new Vector2Int(1, 1), 1001, 1);
@@ -64,8 +57,8 @@ namespace Fortress.Tests
         [Fact]
         public void ArsenalMassOpensANewRegionThatCanBeBuiltOn()
         {
-            using var game = StartedRun();
-            FrontierAcceptance.Run(Check);
+            using var game = GameRun.Started();
+            FrontierAcceptance.Run(GameRun.Check);
             var territory = ArsenalTerritory.Instance;
             int cells = territory.OpenCells;
             Cannon(new Vector2Int(0, 1), 77, 3);
@@ -79,7 +72,7 @@ namespace Fortress.Tests
         [Fact]
         public void FirstLevelThreeCannonOffersOnePerkPairAndItIsClaimedOnce()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var perks = FortressPerkSystem.Instance;
             var shop = GameRun.Find<BuildingShop>();
             int seed = shop.GetOfferSeed(0);
@@ -97,7 +90,7 @@ namespace Fortress.Tests
         [Fact]
         public void ForgeResearchNeedsAForgeAndStrengthensThatElementAtOnce()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var forge = ForgeResearch.Instance;
             var economy = GameRun.Find<RunEconomy>();
             int seed = 1;
@@ -118,7 +111,7 @@ namespace Fortress.Tests
         [Fact]
         public void SurvivorUpgradesAreBoughtAndRerolledForTheirCostAndActInTheFight()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var upgrades = SurvivorUpgrades.Instance;
             var economy = GameRun.Find<RunEconomy>();
             economy.Add(400);
@@ -131,7 +124,7 @@ namespace Fortress.Tests
             int rerollCost = upgrades.RerollCost;
             game.Do("click survivor-reroll", "wait 0.2");
             Assert.Equal(scrap - cost - rerollCost, economy.Scrap);
-            SurvivorUpgradeAcceptance.Run(Check);
+            SurvivorUpgradeAcceptance.Run(GameRun.Check);
         }
     }
 }

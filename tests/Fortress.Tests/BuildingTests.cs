@@ -8,12 +8,6 @@ namespace Fortress.Tests
 {
     public class BuildingTests
     {
-        static GameRun StartedRun()
-        {
-            var game = new GameRun();
-            game.Do("wait 0.5", "click Начать оборону", "click tutorial-skip", "wait 0.2");
-            return game;
-        }
 
         static Building Top(int x, int y)
         {
@@ -24,7 +18,7 @@ namespace Fortress.Tests
         [Fact]
         public void TapsBuildWallsStackAndMountACannonAndRefusalsSpendNothing()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var economy = GameRun.Find<RunEconomy>();
             var core = GameRun.Find<FortressCore>();
 
@@ -55,7 +49,7 @@ namespace Fortress.Tests
         [Fact]
         public void ShopRefillsBuiltSlotsAndRerollsForRisingCostsUnlessTheCannonIsLocked()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var economy = GameRun.Find<RunEconomy>();
             var shop = GameRun.Find<BuildingShop>();
 

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Fortress.Core;
+using Fortress.Waves;
 using Fortress.Player;
 using UnityEngine;
 
@@ -19,7 +20,7 @@ namespace Fortress.Tests
         public GameRun(string dataFolder = null)
         {
             ownsFolder = dataFolder == null;
-            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "fortress-test-" + Guid.NewGuid().ToString("N"));
+            DataFolder = dataFolder ?? NewFolder();
             Environment.SetEnvironmentVariable(Application.DataFolderVariable, DataFolder);
             StandInRuntime.Boot(FortressScene.Build, typeof(GameManager).Assembly);
             console = new PlayerConsole(output);
@@ -46,6 +47,29 @@ namespace Fortress.Tests
                 else StandInRuntime.Step();
             }
         }
+
+        /// <summary>A new start with the menu's "Начать оборону" clicked and the tutorial skipped.</summary>
+        public static GameRun Started(string dataFolder = null)
+        {
+            var game = new GameRun(dataFolder);
+            game.Do("wait 0.5", "click Начать оборону", "click tutorial-skip", "wait 0.2");
+            return game;
+        }
+
+        /// <summary>Builds a wall with a cannon on it and a cannon on the ground, then fights wave 1 until the next break.</summary>
+        public void DefendFirstWave()
+        {
+            Find<RunEconomy>().Add(70);
+            Do("click offer-action-0", "tapworld 0 0 2", "wait 0.2", "click offer-action-1", "tapworld 0 0 2", "wait 0.2",
+                "click offer-action-1", "tapworld 0 0 -2", "wait 0.2", "click skip-break", "wait 1");
+            var waves = Find<WaveManager>();
+            for (int i = 0; i < 120 && waves.Phase != WavePhase.Preparing; i++) Do("wait 1");
+        }
+
+        public static string NewFolder() => Path.Combine(Path.GetTempPath(), "fortress-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>The check that the game's acceptance code reports to.</summary>
+        public static void Check(bool ok, string label) => Xunit.Assert.True(ok, label);
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
 

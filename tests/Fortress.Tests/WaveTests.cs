@@ -12,26 +12,14 @@ namespace Fortress.Tests
 {
     public class WaveTests
     {
-        static void Check(bool ok, string label) => Assert.True(ok, label);
-
-        static GameRun StartedRun()
-        {
-            var game = new GameRun();
-            game.Do("wait 0.5", "click Начать оборону", "click tutorial-skip", "wait 0.2");
-            return game;
-        }
-
         [Fact]
         public void DefendedFirstWaveIsShotDownPaysItsRewardsAndTheNextBreakCountsDown()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             var economy = GameRun.Find<RunEconomy>();
             var waves = GameRun.Find<WaveManager>();
             var spawner = GameRun.Find<EnemySpawner>();
-            economy.Add(70);
-            game.Do("click offer-action-0", "tapworld 0 0 2", "wait 0.2", "click offer-action-1", "tapworld 0 0 2", "wait 0.2",
-                "click offer-action-1", "tapworld 0 0 -2", "wait 0.2");
-            int planned = waves.NextWavePlan.Count, scrap = economy.Scrap, kills = 0, spawned = 0;
+            int planned = waves.NextWavePlan.Count, scrap = economy.Scrap + 70 - 18 - 70 - 70 /* DefendFirstWave's grant and three builds */, kills = 0, spawned = 0;
             spawner.EnemySpawned += enemy =>
             {
                 spawned++;
@@ -39,9 +27,8 @@ namespace Fortress.Tests
                 enemy.GetComponent<Health>().Died += _ => kills++;
             };
 
-            game.Do("click skip-break", "wait 1");
+            game.DefendFirstWave();
             Assert.Equal(1, waves.WaveNumber);
-            for (int i = 0; i < 120 && waves.Phase != WavePhase.Preparing; i++) game.Do("wait 1");
             Assert.Equal(WavePhase.Preparing, waves.Phase);
             Assert.Equal(planned, spawned);
             Assert.Equal(planned, kills);
@@ -55,15 +42,15 @@ namespace Fortress.Tests
         [Fact]
         public void DirectorIntroducesRolesAtTheirWavesWithinBudget()
         {
-            using var game = StartedRun();
-            DirectorAcceptance.Run(Check);
+            using var game = GameRun.Started();
+            DirectorAcceptance.Run(GameRun.Check);
         }
 
         [Fact]
         public void HealersPickTheMostWoundedAllyAndTanksTakeLessDamage()
         {
-            using var game = StartedRun();
-            HealerAcceptance.Run(Check);
+            using var game = GameRun.Started();
+            HealerAcceptance.Run(GameRun.Check);
             var spawner = GameRun.Find<EnemySpawner>();
             var tank = spawner.Spawn(spawner.EnemyTypes.First(e => e.Role == EnemyRole.Tank));
             var raider = spawner.Spawn(spawner.EnemyTypes.First(e => e.Role == EnemyRole.Raider));
@@ -76,23 +63,23 @@ namespace Fortress.Tests
         [Fact]
         public void EveryWeaponPatternHitsItsTargets()
         {
-            using var game = StartedRun();
-            WeaponAcceptance.Run(Check);
+            using var game = GameRun.Started();
+            WeaponAcceptance.Run(GameRun.Check);
         }
 
         [Fact]
         public void BrokenSupportDropsItsCannonAsAWreckAndDamageIsCountedByElement()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             game.Do("click skip-break", "wait 0.2");
-            SiegeAcceptance.Run(Check);
-            DamageStatisticsAcceptance.Run(Check);
+            SiegeAcceptance.Run(GameRun.Check);
+            DamageStatisticsAcceptance.Run(GameRun.Check);
         }
 
         [Fact]
         public void UndefendedCoreFallsShowsGameOverAndRestartGivesAFreshRun()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             game.Do("click skip-break");
             for (int i = 0; i < 120 && GameManager.Instance.State != GameState.GameOver; i++) game.Do("wait 1");
             Assert.Equal(GameState.GameOver, GameManager.Instance.State);
@@ -109,7 +96,7 @@ namespace Fortress.Tests
         [Fact]
         public void PauseStopsTheEnemiesAndDoubleSpeedDoublesTheirPace()
         {
-            using var game = StartedRun();
+            using var game = GameRun.Started();
             game.Do("click skip-break", "wait 2");
             Enemy enemy = EnemyRegistry.Enemies.First();
             Vector3 start = enemy.transform.position;
@@ -123,7 +110,7 @@ namespace Fortress.Tests
             start = enemy.transform.position;
             game.Do("wait 1");
             Assert.Equal(normal * 2f, Vector3.Distance(start, enemy.transform.position), 1);
-            TimeControlsAcceptance.Run(Check);
+            TimeControlsAcceptance.Run(GameRun.Check);
         }
     }
 }
