@@ -11,8 +11,6 @@ namespace Fortress.Tests
 {
     public class BetweenWavesTests
     {
-
-
         /// <summary>A cannon from the shop's own prefab, restored as a checkpoint would restore it.</summary>
         static VoxelBuilding Cannon(Vector2Int cell, int seed, int level)
         {

@@ -8,7 +8,6 @@ namespace Fortress.Tests
 {
     public class BuildingTests
     {
-
         static Building Top(int x, int y)
         {
             GameRun.Find<BuildingGrid>().TryGetTopBuilding(new Vector2Int(x, y), out Building top, out _);
