@@ -121,7 +121,6 @@ namespace UnityEngine
         public LineTextureMode textureMode { get; set; }
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public sealed class TrailRenderer : Renderer
@@ -148,9 +147,8 @@ namespace UnityEngine
     public sealed class Animator : Behaviour
     {
         public bool applyRootMotion { get; set; }
-        public string currentState { get; private set; }
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => currentState = stateName;
+            { }
     }
 
     static class StandInGeometry
@@ -172,7 +170,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => StandInRuntime.FindObjects<Camera>(false).FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
+        public static Camera main => StandInRuntime.FindObjects<Camera>(false).FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
         float? aspectOverride;
         public float aspect { get => aspectOverride ?? (float)Screen.width / Screen.height; set => aspectOverride = value; }
         public Color backgroundColor { get; set; }
@@ -243,7 +241,6 @@ namespace UnityEngine
         }
         public TextureFormat format { get; }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         /// <summary>Nothing is rendered, so what is read from the screen is blank.</summary>
         public void ReadPixels(Rect source, int destX, int destY)
         {

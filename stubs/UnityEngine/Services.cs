@@ -23,13 +23,12 @@ namespace UnityEngine
         }
         /// <summary>Where log lines go (standard error unless the player redirects them).</summary>
         public static TextWriter Output { get; set; } = Console.Error;
-        public static int ErrorCount { get; internal set; }
         public static void Log(object message) => Output.WriteLine(message);
         public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Output.WriteLine("[warning] " + message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) { ErrorCount++; Output.WriteLine("[error] " + message); }
-        public static void LogException(Exception exception) { ErrorCount++; Output.WriteLine("[exception] " + exception); }
+        public static void LogError(object message) { Output.WriteLine("[error] " + message); }
+        public static void LogException(Exception exception) { Output.WriteLine("[exception] " + exception); }
     }
 
     public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, Android = 11, IPhonePlayer = 8 }
@@ -116,16 +115,6 @@ namespace UnityEngine
                 return v;
             }
         }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                Vector2 v;
-                do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.x * v.x + v.y * v.y > 1f);
-                return v;
-            }
-        }
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-6f); return v.normalized; } }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 

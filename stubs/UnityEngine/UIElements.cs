@@ -280,7 +280,6 @@ namespace UnityEngine.UIElements
         internal bool stopped;
         public virtual bool bubbles => true;
         public void StopPropagation() => stopped = true;
-        public void StopImmediatePropagation() => stopped = true;
         public void Dispose() { }
     }
 
@@ -293,9 +292,7 @@ namespace UnityEngine.UIElements
     {
         public string pointerType { get; set; } = PointerType.mouse;
         public Vector2 position { get; set; }
-        public Vector2 localPosition => position;
         public int button { get; set; }
-        public int pointerId { get; set; }
     }
 
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
@@ -343,7 +340,6 @@ namespace UnityEngine.UIElements
     {
         public bool focusable { get; set; }
         public void Focus() => (this as VisualElement)?.panel?.SetFocus(this as VisualElement);
-        public void Blur() { var e = this as VisualElement; if (e?.panel?.focusedElement == e) e.panel.SetFocus(null); }
     }
 
     // ---- Scheduler ----
@@ -434,7 +430,6 @@ namespace UnityEngine.UIElements
         internal Panel Panel => panel_ ?? parent?.Panel;
         public PickingMode pickingMode { get; set; }
         public string tooltip { get; set; } = string.Empty;
-        public object userData { get; set; }
         public Rect layout => default;
         public Rect worldBound => default;
         public IVisualElementScheduler schedule => new Scheduler(this);
@@ -471,12 +466,10 @@ namespace UnityEngine.UIElements
             parent.children.Add(this);
         }
 
-        public IEnumerable<string> GetClasses() => classes.ToList();
         public void AddToClassList(string className) { if (!classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string cls) => classes.Contains(cls);
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
 
         public bool enabledSelf => enabledSelf_;
         public bool enabledInHierarchy => enabledSelf_ && (parent == null || parent.enabledInHierarchy);
@@ -646,7 +639,6 @@ namespace UnityEngine.UIElements
         internal UQueryBuilder(List<T> matches) { this.matches = matches; }
         public void ForEach(Action<T> funcCall) { foreach (var e in matches) funcCall(e); }
         public List<T> ToList() => matches.ToList();
-        public T First() => matches.FirstOrDefault();
     }
 
     public static class UQueryExtensions
