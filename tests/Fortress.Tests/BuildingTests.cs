@@ -29,6 +29,10 @@ namespace Fortress.Tests
             Assert.Equal(104, economy.Scrap);
             Assert.Equal(580f, core.Health.MaxHealth);
             Assert.Equal(1, Top(0, 1).GetComponent<BuildingStackMember>().HeightLevel);
+            Bounds roof = Top(0, 1).GetComponent<Collider>().bounds;
+            Vector3 screen = Camera.main.WorldToScreenPoint(new Vector3(roof.center.x + 0.4f, roof.max.y - 0.05f, roof.center.z));
+            Assert.True(GameRun.Find<BuildingPlacer>().TryGetCellAtScreenPosition(screen, out Vector2Int roofCell));
+            Assert.Equal(new Vector2Int(0, 1), roofCell);
 
             game.Do("click offer-action-1", "tapworld 0 0 2", "wait 0.2");
             Building cannon = Top(0, 1);

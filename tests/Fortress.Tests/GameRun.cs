@@ -23,6 +23,7 @@ namespace Fortress.Tests
             DataFolder = dataFolder ?? NewFolder();
             Environment.SetEnvironmentVariable(Application.DataFolderVariable, DataFolder);
             StandInRuntime.Boot(FortressScene.Build, typeof(GameManager).Assembly);
+            UnityEngine.Random.InitState(20261210); // offers, rolls and spawns repeat from run to run
             console = new PlayerConsole(output);
         }
 
