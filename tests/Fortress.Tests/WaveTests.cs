@@ -61,6 +61,32 @@ namespace Fortress.Tests
         }
 
         [Fact]
+        public void ElementsSlowAndPoisonAKillPaysOnceAndItsDebrisSettles()
+        {
+            using var game = GameRun.Started();
+            var spawner = GameRun.Find<EnemySpawner>();
+            var economy = GameRun.Find<RunEconomy>();
+            Enemy target = spawner.Spawn(spawner.EnemyTypes[0]);
+            target.GetComponent<Health>().ResetHealth(1000);
+            var status = target.GetComponent<ElementStatus>();
+            ElementStatus.Impact(target, CannonElement.Ice, 1, Vector3.forward, true);
+            Assert.Equal(0.6f, status.MoveMultiplier);
+            for (int i = 0; i < 5; i++) ElementStatus.Impact(target, CannonElement.Poison, 1, Vector3.forward, true);
+            Assert.Equal(3, status.PoisonStacks);
+            Assert.Equal(0.5f, status.HealingMultiplier);
+
+            int scrap = economy.Scrap, flying = VoxelDebris.ActiveCount, settled = VoxelDebris.SettledCount;
+            ElementStatus.Impact(target, CannonElement.Physical, 10000, Vector3.right, true);
+            ElementStatus.Impact(target, CannonElement.Physical, 10000, Vector3.right, true);
+            Assert.Equal(scrap + 2, economy.Scrap);
+            Assert.Equal(flying + 33, VoxelDebris.ActiveCount);
+            game.Do("wait 4");
+            Assert.True(target == null);
+            Assert.Equal(settled + 28, VoxelDebris.SettledCount);
+            Assert.Equal(0, VoxelDebris.ActiveCount);
+        }
+
+        [Fact]
         public void EveryWeaponPatternHitsItsTargets()
         {
             using var game = GameRun.Started();
