@@ -22,18 +22,24 @@ namespace Fortress.Player
             string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith("#")) return true;
             string rest = line.Trim().Substring(words[0].Length).Trim();
+            try { Run(words, rest); }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException) { output.WriteLine($"bad arguments: {line.Trim()}"); }
+            return !QuitRead && !StandInRuntime.QuitRequested;
+        }
+
+        void Run(string[] words, string rest)
+        {
             switch (words[0])
             {
                 case "wait": StandInRuntime.Run(Number(words, 1)); break;
                 case "click": Click(rest); break;
                 case "hover": Hover(rest); break;
                 case "set": SetField(rest); break;
-                case "tap": Tap(new Vector2(Number(words, 1), Number(words, 2))); break;
+                case "tap": var screen = new Vector2(Number(words, 1), Number(words, 2)); Tap(() => screen); break;
                 case "point": var at = new Vector2(Number(words, 1), Number(words, 2)); StandInInput.Enqueue(() => StandInInput.SetPointer(at)); break;
                 case "tapworld":
                     var world = new Vector3(Number(words, 1), Number(words, 2), Number(words, 3));
-                    StandInInput.Enqueue(() => { StandInInput.SetPointer(Camera.main.WorldToScreenPoint(world)); StandInInput.SetPress(true); });
-                    StandInInput.Enqueue(() => StandInInput.SetPress(false));
+                    Tap(() => Camera.main.WorldToScreenPoint(world));
                     break;
                 case "key":
                     StandInInput.Enqueue(() => StandInInput.SetKey(words[1], true));
@@ -55,17 +61,17 @@ namespace Fortress.Player
                 case "audio": PrintAudio(); break;
                 case "ui": PrintUi(); break;
                 case "world": PrintWorld(); break;
-                case "quit": QuitRead = true; Application.Quit(); return false;
+                case "quit": QuitRead = true; Application.Quit(); break;
                 default: output.WriteLine($"unknown command: {words[0]}"); break;
             }
-            return !StandInRuntime.QuitRequested;
         }
 
         static float Number(string[] words, int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
 
-        static void Tap(Vector2 screen)
+        /// <summary>Press and release; the position is taken when the press is applied.</summary>
+        static void Tap(Func<Vector2> screen)
         {
-            StandInInput.Enqueue(() => { StandInInput.SetPointer(screen); StandInInput.SetPress(true); });
+            StandInInput.Enqueue(() => { StandInInput.SetPointer(screen()); StandInInput.SetPress(true); });
             StandInInput.Enqueue(() => StandInInput.SetPress(false));
         }
 
