@@ -173,7 +173,7 @@ namespace Fortress.Player
                 if (parts.Count == 0) continue;
                 Vector3 p = go.transform.position;
                 var health = go.GetComponent<Fortress.Combat.Health>();
-                string hp = health != null ? $" hp {health.CurrentHealth:0.#}/{health.MaxHealth:0.#}" : "";
+                string hp = health != null ? FormattableString.Invariant($" hp {health.CurrentHealth:0.#}/{health.MaxHealth:0.#}") : "";
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.##}, {2:0.##}, {3:0.##}){4} [{5}]", go.name, p.x, p.y, p.z, hp, string.Join(", ", parts)));
             }
         }
