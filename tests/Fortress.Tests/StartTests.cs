@@ -15,6 +15,13 @@ namespace Fortress.Tests
             Assert.Contains("Начать оборону", menu);
             Assert.Equal(0f, Time.timeScale);
             Assert.False(GameManager.Instance.IsRunning);
+            Assert.NotNull(GameRun.Find<Fortress.UI.FortressMainMenu>());
+            Assert.NotNull(GameRun.Find<Fortress.UI.FortressTutorial>());
+            Assert.NotNull(GameRun.Find<Fortress.Voxel.SurvivorUpgrades>());
+            Assert.NotNull(GameRun.Find<Fortress.Persistence.RunCheckpoint>());
+            Assert.NotNull(GameRun.Find<FortressProgression>());
+            Assert.NotNull(GameRun.Find<Fortress.Audio.FortressAudio>());
+            Assert.NotNull(GameRun.Find<Fortress.Platform.PlatformLifecycle>());
 
             string hud = game.Do("click Начать оборону", "wait 1", "ui");
             Assert.DoesNotContain("VOXEL FRONTIER", hud);
