@@ -75,8 +75,11 @@ namespace Fortress.Tests
                 Assert.Equal(10, FortressProgression.Instance.UnlockedWeapons);
                 Assert.Equal(3, GameRun.Find<BuildingShop>().PlayerLevel);
 
+                game.Do("wait 1");
+                Assert.True(RunCheckpoint.Instance.HasSaved());
                 GameManager.Instance.FortressCore.Health.TakeDamage(1e6f);
                 game.Do("wait 0.2");
+                Assert.False(RunCheckpoint.Instance.HasSaved());
                 Assert.Equal(new[] { 1 }, FortressProgression.Scores.ToArray());
                 Assert.Contains("РЕКОРД 1 ВОЛН", game.Do("click restart-button", "wait 0.5", "ui"));
             }
