@@ -474,8 +474,6 @@ namespace UnityEngine.UIElements
         public bool enabledSelf => enabledSelf_;
         public bool enabledInHierarchy => enabledSelf_ && (parent == null || parent.enabledInHierarchy);
         public void SetEnabled(bool value) => enabledSelf_ = value;
-        /// <summary>Shown on screen: it and every ancestor displayed, and its visibility resolved visible.</summary>
-        public bool visible => resolvedStyle.visibility == Visibility.Visible && (parent == null ? true : parent.visible) && resolvedStyle.display == DisplayStyle.Flex;
 
         public T GetFirstAncestorOfType<T>() where T : class
         {
@@ -574,12 +572,11 @@ namespace UnityEngine.UIElements
     {
         public Slider(string label, float start = 0f, float end = 10f, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f) : base(label)
         {
-            lowValue = start; highValue = end; this.direction = direction;
+            lowValue = start; highValue = end;
             AddToClassList("unity-slider");
         }
         public float lowValue { get; set; }
         public float highValue { get; set; }
-        public SliderDirection direction { get; set; }
         public override void SetValueWithoutNotify(float newValue)
             => base.SetValueWithoutNotify(Mathf.Clamp(newValue, Mathf.Min(lowValue, highValue), Mathf.Max(lowValue, highValue)));
     }
@@ -619,14 +616,12 @@ namespace UnityEngine.UIElements
         public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode scrollViewMode)
         {
-            mode = scrollViewMode;
             AddToClassList("unity-scroll-view");
             Insert(0, content);
             contentAttached = true;
         }
         bool contentAttached;
         public override VisualElement contentContainer => contentAttached ? content : this;
-        public ScrollViewMode mode { get; }
         public Vector2 scrollOffset { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
@@ -675,7 +670,6 @@ namespace UnityEngine.UIElements
     // ---- Panels and documents ----
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         VisualElement focusedElement { get; }
         VisualElement Pick(Vector2 point);
         void SetFocus(VisualElement element);
