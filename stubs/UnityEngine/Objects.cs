@@ -124,8 +124,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
     }
 
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         Transform parentTransform;
@@ -205,13 +203,7 @@ namespace UnityEngine
             Vector3 direction = worldPosition - position;
             if (direction.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(direction, worldUp);
         }
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion delta = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation_ = localRotation_ * delta;
-            else rotation = delta * rotation;
-        }
+        public void Rotate(Vector3 eulers) => localRotation_ = localRotation_ * Quaternion.Euler(eulers);
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             Quaternion q = Quaternion.AngleAxis(angle, axis);
