@@ -63,7 +63,11 @@ namespace UnityEngine
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == phase)
                 .OrderBy(m => m.DeclaringType.FullName, StringComparer.Ordinal).ThenBy(m => m.Name, StringComparer.Ordinal);
-            foreach (var method in methods) Call(() => method.Invoke(null, null));
+            foreach (var method in methods)
+            {
+                try { method.Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
         }
         static IEnumerable<Type> SafeTypes(Assembly assembly)
         {
@@ -228,13 +232,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
             return null;
-        }
-
-        static void Call(Action action)
-        {
-            try { action(); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            catch (Exception e) { Debug.LogException(e); }
         }
 
         // ---- Coroutines ----
@@ -443,7 +440,6 @@ namespace UnityEngine
             if (actual.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(actual))
             {
                 object copy = actual.IsValueType ? value : Activator.CreateInstance(actual, true);
-                if (actual.IsValueType) { CopySerialized(value, copy, map); return copy; }
                 CopySerialized(value, copy, map);
                 return copy;
             }
