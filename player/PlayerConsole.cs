@@ -86,6 +86,8 @@ namespace Fortress.Player
                 foreach (var item in Visible(child, depth + 1)) yield return item;
         }
 
+        static IEnumerable<VisualElement> VisibleElements() => Documents().SelectMany(root => Visible(root, 0)).Select(v => v.element);
+
         static string Text(VisualElement e) => e switch
         {
             TextField field => field.value,
@@ -97,7 +99,7 @@ namespace Fortress.Player
         /// <summary>The first visible, enabled element whose name or text is the given one (then whose text starts with it, then holds it).</summary>
         VisualElement Find(string wanted)
         {
-            var candidates = Documents().SelectMany(root => Visible(root, 0)).Select(v => v.element).Where(e => e.enabledInHierarchy).ToList();
+            var candidates = VisibleElements().Where(e => e.enabledInHierarchy).ToList();
             return candidates.FirstOrDefault(e => e.name == wanted || Text(e)?.Trim() == wanted)
                 ?? candidates.FirstOrDefault(e => Text(e)?.Trim().StartsWith(wanted, StringComparison.Ordinal) == true)
                 ?? candidates.FirstOrDefault(e => Text(e)?.Contains(wanted, StringComparison.Ordinal) == true);
@@ -128,8 +130,7 @@ namespace Fortress.Player
         {
             int split = rest.LastIndexOf(' ');
             string label = split < 0 ? rest : rest.Substring(0, split).Trim(), value = split < 0 ? "" : rest.Substring(split + 1);
-            var field = Documents().SelectMany(root => Visible(root, 0)).Select(v => v.element)
-                .FirstOrDefault(e => (e as BaseField<float>)?.label == label || (e as BaseField<string>)?.label == label || e.name == label);
+            var field = VisibleElements().FirstOrDefault(e => (e as BaseField<float>)?.label == label || (e as BaseField<string>)?.label == label || e.name == label);
             switch (field)
             {
                 case BaseField<float> number: number.value = float.Parse(value, CultureInfo.InvariantCulture); break;
