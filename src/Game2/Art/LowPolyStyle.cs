@@ -16,7 +16,7 @@ namespace Fortress.Art
 
         private void Awake()
         {
-            if (animator is null) animator = GetComponentInChildren<Animator>(true);
+            if (animator == null) animator = GetComponentInChildren<Animator>(true);
             enemy = GetComponentInParent<Fortress.Enemies.Enemy>();
             motionRoot = enemy != null ? enemy.transform : transform;
             if (animator != null) animator.applyRootMotion = false;
