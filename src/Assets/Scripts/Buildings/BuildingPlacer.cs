@@ -232,8 +232,7 @@ public partial class BuildingPlacer : MonoBehaviour
         }
 
         BuildingStackMember stack = instance.GetComponent<BuildingStackMember>() ?? instance.AddComponent<BuildingStackMember>();
-        float range = grid.GetSupportRangeMultiplier(cell, heightLevel);
-        stack.Configure(cell, heightLevel, heightLevel, range);
+        stack.Configure(cell, heightLevel, heightLevel, grid.GetSupportRangeMultiplier(cell, heightLevel));
         VoxelBuilding voxelBuilding = instance.GetComponent<VoxelBuilding>();
         if (voxelBuilding != null) voxelBuilding.Generate(SelectedSeed == 0 ? UnityEngine.Random.Range(1, int.MaxValue) : SelectedSeed);
         RefreshColumnVisuals(cell);
@@ -331,7 +330,7 @@ public partial class BuildingPlacer : MonoBehaviour
 
     private Color GetHighlightColor()
     {
-        if (!TryResolvePlacement(hoveredCell, out hoveredHeightLevel, out PlacementRefusal refusal))
+        if (!TryResolvePlacement(hoveredCell, out hoveredHeightLevel, out _))
         {
             return blockedColor;
         }
@@ -353,7 +352,7 @@ public partial class BuildingPlacer : MonoBehaviour
         }
 
         cellHighlight.gameObject.SetActive(true);
-        TryResolvePlacement(hoveredCell, out hoveredHeightLevel, out PlacementRefusal refusal);
+        TryResolvePlacement(hoveredCell, out hoveredHeightLevel, out _);
         cellHighlight.position = grid.CellToWorld(hoveredCell, hoveredHeightLevel) + Vector3.up * 0.02f;
 
         if (cellHighlightRenderer == null)

@@ -30,7 +30,7 @@ public class BuildingVariant : MonoBehaviour
     private void Start()
     {
         Vector3 p = transform.position;
-        System.Random rng = new System.Random(Mathf.RoundToInt(p.x * 7.38561e+07f) ^ Mathf.RoundToInt(p.y * 1.9349664e+07f) ^ Mathf.RoundToInt(p.z * 8.349279e+07f));
+        System.Random rng = new System.Random(Mathf.RoundToInt(p.x * 73856093f) ^ Mathf.RoundToInt(p.y * 19349663f) ^ Mathf.RoundToInt(p.z * 83492791f));
         float yaw = (float)(rng.NextDouble() * 2d - 1d) * maxYawDegrees;
         float scale = 1f + (float)(rng.NextDouble() * 2d - 1d) * maxScaleOffset;
         float tint = 1f + (float)(rng.NextDouble() * 2d - 1d) * maxTintOffset;
