@@ -13,7 +13,7 @@ public sealed class FortressProgression : MonoBehaviour
     public int NextMilestone => Mathf.Max(1, Level * 3);
     // Новые семьи оружия открываются каждые два уровня, не больше пяти.
     public int UnlockedWeaponFamilies => Mathf.Clamp(1 + (Level - 1) / 2, 1, 5);
-    public int UnlockedWeapons => Mathf.Min(17, UnlockedWeaponFamilies * 5);
+    public int UnlockedWeapons => Mathf.Min(Fortress.Voxel.WeaponCatalog.Count, UnlockedWeaponFamilies * 5);
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
     private static void Install()
     {

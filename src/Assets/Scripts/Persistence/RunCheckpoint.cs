@@ -104,8 +104,8 @@ namespace Fortress.Persistence
             if (!SessionActive || restoring) return;
             var perks = FortressPerkSystem.Instance;
             int perkSignature = (perks.BlueprintReserve ? 1 : 0) + (perks.ForgeEfficiency ? 2 : 0) + (perks.Overcharge ? 4 : 0) + (perks.ChoicePending ? 8 : 0);
-            var terrain = ArsenalTerritory.Instance; int terrainSignature = terrain.OpenCells;
-            if (perkSignature != perkStamp || terrainSignature != territoryStamp) { perkStamp = perkSignature; territoryStamp = terrainSignature; MarkDirty(); }
+            int territorySignature = ArsenalTerritory.Instance.OpenCells;
+            if (perkSignature != perkStamp || territorySignature != territoryStamp) { perkStamp = perkSignature; territoryStamp = territorySignature; MarkDirty(); }
             if (dirty && Time.unscaledTime >= saveAt && waves.Phase == WavePhase.Preparing) { dirty = false; SaveNow(); }
         }
         void OnApplicationPause(bool paused) { if (paused && SessionActive) SaveNow(); }
@@ -135,13 +135,13 @@ namespace Fortress.Persistence
             buildings.Sort((a, b) => a.height.CompareTo(b.height));
             s.buildings = buildings.ToArray();
             FortressPerkSystem.Instance.CaptureCheckpoint(s); ArsenalTerritory.Instance.CaptureCheckpoint(s); shop.CaptureCheckpoint(s); VoxelDebris.CaptureCheckpoint(s);
-            var survivorChecks = SurvivorUpgrades.Instance;
-            if (survivorChecks != null)
+            var survivorUpgrades = SurvivorUpgrades.Instance;
+            if (survivorUpgrades != null)
             {
-                s.survivorRanks = survivorChecks.CaptureRanks();
-                s.survivorOffers = survivorChecks.CaptureOffers();
-                s.survivorRerolls = survivorChecks.CaptureRerolls;
-                s.survivorRandomState = survivorChecks.CaptureRandomState;
+                s.survivorRanks = survivorUpgrades.CaptureRanks();
+                s.survivorOffers = survivorUpgrades.CaptureOffers();
+                s.survivorRerolls = survivorUpgrades.CaptureRerolls;
+                s.survivorRandomState = survivorUpgrades.CaptureRandomState;
             }
             return ValidateSnapshot(s, out error);
         }
@@ -158,8 +158,8 @@ namespace Fortress.Persistence
             if (s.buildings == null || s.cells == null || s.cells.Length < 9 || s.cells.Length > 100000 || s.buildings.Length > s.cells.Length * 5
                 || s.territorySpent < 0 || s.territorySpent > 16665 || s.cells.Length != 9 + s.territorySpent * 6
                 || s.territoryMaximum < 0 || s.ranks == null || s.ranks.Length != 5 || s.perks == null || s.perks.Length != 3 || s.offered == null || s.offered.Length > 3
-                || s.offerSeeds == null || s.offerSeeds.Length != 3 || s.locks == null || s.locks.Length != 3 || s.rerolls < 0 || s.rerolls > 100000 || s.perkA < 0 || s.perkA > 2 || s.perkB < 0 || s.perkB > 2
-                || s.settled == null || s.flying == null || s.flying.Length > 420) return false;
+                || s.offerSeeds == null || s.offerSeeds.Length != BuildingShop.SlotCount || s.locks == null || s.locks.Length != BuildingShop.SlotCount || s.rerolls < 0 || s.rerolls > 100000 || s.perkA < 0 || s.perkA > 2 || s.perkB < 0 || s.perkB > 2
+                || s.settled == null || s.flying == null || s.flying.Length > VoxelDebris.Capacity) return false;
             foreach (int rank in s.ranks) if (rank < 0 || rank > VoxelBalance.Current.maxUpgradeRank) return false;
             foreach (int seed in s.offerSeeds) if (seed <= 0) return false;
             var offered = new HashSet<int>();
@@ -176,29 +176,29 @@ namespace Fortress.Persistence
             while (pending.Count > 0) { var cell = pending.Dequeue(); foreach (var step in steps) { var next = cell + step; if (cells.Contains(next) && reached.Add(next)) pending.Enqueue(next); } }
             if (reached.Count != cells.Count) return false;
             float expectedHealth = manager.FortressCore.Health.MaxHealth - manager.FortressCore.MaxHealthBonus; int expectedTerritoryMinimum = 0;
-            var cellById = new Dictionary<Vector3Int, SavedBuilding>();
+            var buildingBySlot = new Dictionary<Vector3Int, SavedBuilding>();
             foreach (var item in s.buildings)
             {
-                if (item == null || item.kind < 0 || item.kind > 2 || item.seed <= 0 || item.level < 1 || item.level > 10 || item.height < 0 || item.height > 4 || item.cell == Vector2Int.zero || !cells.Contains(item.cell)
+                if (item == null || item.kind < 0 || item.kind > (int)VoxelBuildingKind.Cannon || item.seed <= 0 || item.level < 1 || item.level > 10 || item.height < 0 || item.height > 4 || item.cell == Vector2Int.zero || !cells.Contains(item.cell)
                     || !In(item.quality, 0.899f, 1.101f) || !In(item.cadence, 0.879f, 1.121f) || !In(item.range, 0.939f, 1.061f)
                     || !In(item.health, item.broken ? 0f : 0.0001f, 1000000f) || !In(item.fireTimer, -100000f, 1000f) || !In(item.retargetTimer, -100000f, 1000f) || !RotationOK(item.rotation)) return false;
-                if (item.broken && (item.kind != 2 || item.health != 0f)) return false;
+                if (item.broken && (item.kind != (int)VoxelBuildingKind.Cannon || item.health != 0f)) return false;
                 var data = shop.CheckpointBuildingData(item.kind);
-                if (item.weaponId < -1 || item.weaponId >= WeaponCatalog.Count || (item.kind == 2 && item.weaponId >= 0 && WeaponCatalog.Get(item.weaponId).Element != new CannonRoll(item.seed).Element))
+                if (item.weaponId < -1 || item.weaponId >= WeaponCatalog.Count || (item.kind == (int)VoxelBuildingKind.Cannon && item.weaponId >= 0 && WeaponCatalog.Get(item.weaponId).Element != new CannonRoll(item.seed).Element))
                     return false;
                 if (data == null || data.Prefab.GetComponent<Building>() == null || data.Prefab.GetComponent<Combat.Health>() == null) return false;
                 float expectedMaxHealth = data.Health > 0f ? data.Health : data.Prefab.GetComponent<Combat.Health>().MaxHealth;
                 if (item.health > expectedMaxHealth + 0.01f) return false;
                 if (!item.broken) expectedHealth += data.FortressMaxHealthBonus;
-                var saved = new Vector3Int(item.cell.x, item.height, item.cell.y);
-                if (cellById.ContainsKey(saved)) return false; cellById.Add(saved, item);
-                if (item.kind == 2) expectedTerritoryMinimum += 1 << (item.level - 1);
+                var slot = new Vector3Int(item.cell.x, item.height, item.cell.y);
+                if (buildingBySlot.ContainsKey(slot)) return false; buildingBySlot.Add(slot, item);
+                if (item.kind == (int)VoxelBuildingKind.Cannon) expectedTerritoryMinimum += 1 << (item.level - 1);
                 else if (item.level != 1) return false;
             }
             foreach (var item in s.buildings)
             {
                 if (item.height <= 0) continue;
-                if (!cellById.TryGetValue(new Vector3Int(item.cell.x, item.height - 1, item.cell.y), out var below) || below.kind != 0 || item.kind == 1 || (item.kind == 0 && item.height >= 4)) return false;
+                if (!buildingBySlot.TryGetValue(new Vector3Int(item.cell.x, item.height - 1, item.cell.y), out var below) || below.kind != (int)VoxelBuildingKind.Wall || item.kind == (int)VoxelBuildingKind.Forge || (item.kind == (int)VoxelBuildingKind.Wall && item.height >= 4)) return false;
             }
             if (s.coreHealth > expectedHealth + 0.01f || s.territoryMaximum < expectedTerritoryMinimum || s.territoryMaximum > 1000000 || s.territorySpent > ArsenalTerritory.UnlockedRegions(s.territoryMaximum)) return false;
             foreach (var fragment in s.settled) if (!FragmentOK(fragment, false)) return false;
@@ -212,10 +212,10 @@ namespace Fortress.Persistence
         {
             if (s == null) return false;
             if (s.survivorRanks == null && s.survivorOffers == null) return s.survivorRerolls == 0;
-            if (s.survivorRanks == null || s.survivorRanks.Length != 10 || s.survivorOffers == null || s.survivorOffers.Length != 8 || s.survivorRerolls < 0 || s.survivorRerolls > 100000) return false;
-            foreach (int rank in s.survivorRanks) if (rank < 0 || rank > 20) return false;
+            if (s.survivorRanks == null || s.survivorRanks.Length != SurvivorUpgrades.UpgradeCount || s.survivorOffers == null || s.survivorOffers.Length != 8 || s.survivorRerolls < 0 || s.survivorRerolls > 100000) return false;
+            foreach (int rank in s.survivorRanks) if (rank < 0 || rank > SurvivorUpgrades.MaximumRank) return false;
             var offered = new HashSet<int>();
-            foreach (int upgrade in s.survivorOffers) if (upgrade < -1 || upgrade >= 10 || (upgrade >= 0 && (s.survivorRanks[upgrade] >= 20 || !offered.Add(upgrade)))) return false;
+            foreach (int upgrade in s.survivorOffers) if (upgrade < -1 || upgrade >= SurvivorUpgrades.UpgradeCount || (upgrade >= 0 && (s.survivorRanks[upgrade] >= SurvivorUpgrades.MaximumRank || !offered.Add(upgrade)))) return false;
             return true;
         }
         public bool RestoreSnapshot(RunCheckpointData snapshot, out string error)
@@ -237,7 +237,7 @@ namespace Fortress.Persistence
         }
         void ApplySnapshot(RunCheckpointData snapshot)
         {
-            foreach (var building in new List<Building>(BuildingRegistry.Buildings)) if (building != null && building.TryGetComponent<VoxelBuilding>(out var saved) && saved.kind != VoxelBuildingKind.Core) { building.gameObject.SetActive(false); Destroy(building.gameObject); }
+            foreach (var building in new List<Building>(BuildingRegistry.Buildings)) if (building != null && building.TryGetComponent<VoxelBuilding>(out var voxel) && voxel.kind != VoxelBuildingKind.Core) { building.gameObject.SetActive(false); Destroy(building.gameObject); }
             ArsenalTerritory.Instance.RestoreCheckpoint(snapshot);
             var placer = FindAnyObjectByType<BuildingPlacer>(); var buildings = (SavedBuilding[])snapshot.buildings.Clone();
             System.Array.Sort(buildings, (a, b) => a.height.CompareTo(b.height));
@@ -283,7 +283,7 @@ namespace Fortress.Persistence
                 if (!File.Exists(SavePath)) return false;
                 if (new FileInfo(SavePath).Length > MaximumPayloadCharacters) { error = "Сохранение превышает поддерживаемый размер."; return false; }
                 string payload, hash;
-                using (var file = File.OpenRead(SavePath)) using (var gzip = new GZipStream(file, CompressionMode.Decompress)) using (var stream = new StreamReader(gzip, System.Text.Encoding.UTF8)) { hash = stream.ReadLine(); if (hash == null || hash.Length != 44) throw new InvalidDataException("Неверный заголовок сохранения."); var builder = new System.Text.StringBuilder(); var read = new char[8192]; int count; while ((count = stream.Read(read, 0, read.Length)) > 0) { if (builder.Length + count > MaximumPayloadCharacters) throw new InvalidDataException("Сохранение слишком велико."); builder.Append(read, 0, count); } payload = builder.ToString(); }
+                using (var file = File.OpenRead(SavePath)) using (var gzip = new GZipStream(file, CompressionMode.Decompress)) using (var stream = new StreamReader(gzip, System.Text.Encoding.UTF8)) { hash = stream.ReadLine(); if (hash == null || hash.Length != 44) throw new InvalidDataException("Неверный заголовок сохранения."); var builder = new System.Text.StringBuilder(); var buffer = new char[8192]; int count; while ((count = stream.Read(buffer, 0, buffer.Length)) > 0) { if (builder.Length + count > MaximumPayloadCharacters) throw new InvalidDataException("Сохранение слишком велико."); builder.Append(buffer, 0, count); } payload = builder.ToString(); }
                 if (hash != Hash(payload))
                 {
                     error = "Нарушена целостность сохранения.";

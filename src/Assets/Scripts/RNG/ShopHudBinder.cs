@@ -64,7 +64,7 @@ public class ShopHudBinder : MonoBehaviour
     private void PushOffers()
     {
         if (hud == null || shop == null) return;
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < BuildingShop.SlotCount; i++)
         {
             var data = shop.GetOffer(i);
             if (data == null)

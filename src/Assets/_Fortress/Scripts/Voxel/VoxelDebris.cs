@@ -8,7 +8,7 @@ namespace Fortress.Voxel
     /// <summary>Small pooled voxel fragments for feedback and physical battle residue.</summary>
     public sealed class VoxelDebris : MonoBehaviour
     {
-        const int Capacity = 420;
+        public const int Capacity = 420;
         static VoxelDebris instance;
         MaterialPropertyBlock block;
         Mesh cube;
