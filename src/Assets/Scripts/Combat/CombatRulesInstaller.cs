@@ -15,7 +15,7 @@ namespace Fortress.Combat
         {
             if (damageMatrix == null)
             {
-                Debug.LogWarning($"[Fortress] Матрица урона не задана — множители брони не применяются.", this);
+                Debug.LogWarning("[Fortress] Матрица урона не задана — множители брони не применяются.", this);
                 return;
             }
 

@@ -123,9 +123,9 @@ namespace Fortress.Enemies
             if (data.Role != EnemyRole.Healer) return;
             Enemy ally = EnemyRegistry.FindMostWoundedAlly(this, data.RoleRadius);
             if (ally == null) return;
-            float healMult = ally.TryGetComponent(out ElementStatus ally_status)
-                ? ally_status.HealingMultiplier : 1f;
-            ally.health.Heal(ally.health.MaxHealth * data.RolePower * healMult);
+            float healingMultiplier = ally.TryGetComponent(out ElementStatus allyStatus)
+                ? allyStatus.HealingMultiplier : 1f;
+            ally.health.Heal(ally.health.MaxHealth * data.RolePower * healingMultiplier);
         }
 
         private float SupportMoveMultiplier()
@@ -172,8 +172,8 @@ namespace Fortress.Enemies
             result = null;
             Vector3 segment = destination - from;
             segment.y = 0f;
-            float length = segment.sqrMagnitude;
-            if (length < 0.001f) return false;
+            float sqrLength = segment.sqrMagnitude;
+            if (sqrLength < 0.001f) return false;
             float best = float.MaxValue;
             System.Collections.Generic.IReadOnlyList<Building> buildings = BuildingRegistry.Buildings;
             for (int i = 0; i < buildings.Count; i++)
@@ -184,7 +184,7 @@ namespace Fortress.Enemies
                 if (building.transform.position.y > 0.5f) continue;
                 Vector3 local = building.transform.position - from;
                 local.y = 0f;
-                float t = Vector3.Dot(local, segment) / length;
+                float t = Vector3.Dot(local, segment) / sqrLength;
                 if (t < 0f || t >= 1f) continue;
                 Vector3 nearest = from + segment * t;
                 const float blockRadius = 1.5999999f;

@@ -23,8 +23,8 @@ namespace Fortress.Enemies
             if (healer == null || !healer.IsAlive || range < 0f) return null;
             Enemy result = null;
             Vector3 origin = healer.transform.position;
-            float sqr = range * range;
-            float lowerHealth = 1f;
+            float sqrRange = range * range;
+            float lowestHealth = 1f;
             float closest = float.PositiveInfinity;
             for (int i = 0; i < enemies.Count; i++)
             {
@@ -32,15 +32,15 @@ namespace Fortress.Enemies
                 if (candidate == null || candidate == healer || !candidate.IsAlive) continue;
                 float normalized = candidate.HealthComponent.Normalized;
                 if (normalized >= 1f) continue;
-                if (normalized > lowerHealth) continue;
+                if (normalized > lowestHealth) continue;
                 Vector3 delta = candidate.transform.position - origin;
                 delta.y = 0f;
-                float distance = delta.sqrMagnitude;
-                if (distance > sqr) continue;
-                if (normalized == lowerHealth && distance >= closest) continue;
+                float sqrDistance = delta.sqrMagnitude;
+                if (sqrDistance > sqrRange) continue;
+                if (normalized == lowestHealth && sqrDistance >= closest) continue;
                 result = candidate;
-                lowerHealth = normalized;
-                closest = distance;
+                lowestHealth = normalized;
+                closest = sqrDistance;
             }
             return result;
         }

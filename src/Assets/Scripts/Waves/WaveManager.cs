@@ -193,8 +193,7 @@ namespace Fortress.Waves
         {
             phase = WavePhase.Preparing;
             phaseTimer = duration;
-            int nextNumber = waveNumber + 1;
-            nextPlan = BuildPlan(nextNumber);
+            nextPlan = BuildPlan(waveNumber + 1);
             PrepareStarted?.Invoke(nextPlan, duration);
         }
 
