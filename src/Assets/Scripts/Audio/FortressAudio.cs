@@ -52,7 +52,7 @@ namespace Fortress.Audio
             foreach(var v in voices){v.playOnAwake=false;v.spatialBlend=0;v.dopplerLevel=0;v.priority=128;}
             ambient=gameObject.AddComponent<AudioSource>();ambient.playOnAwake=false;ambient.loop=true;ambient.spatialBlend=0;ambient.priority=200;
             AudioListener.volume=Mathf.Clamp01(PlayerPrefs.GetFloat("fortress.volume",.8f));
-            for(int i=0;i<=VoiceLimit;i++) Clip("shot"+i);
+            foreach(var key in ShotKeys) Clip(key);
             foreach(var key in new[]{"impactPhysical","impactFire","impactIce","impactPoison","impactLightning","monsterRaider","monsterHealer","monsterTank","monsterBooster","death","build","merge","research","ui","wave","victory","defeat","ambient"}) Clip(key);
         }
         void Start()
@@ -76,7 +76,7 @@ namespace Fortress.Audio
         public static void SetEffectsVolume(float value)=>PlayerPrefs.SetFloat("fortress.sfx",Mathf.Clamp01(value));
         public static void SetBackgroundVolume(float value)=>PlayerPrefs.SetFloat("fortress.ambient",Mathf.Clamp01(value));
         public static void Cue(string key){Instance?.Play(key,"cue:"+key,.09f,3,.26f,false,Vector3.zero);}
-        public static void Shot(int weaponId,Vector3 position){Instance?.Play(ShotKeys[Mathf.Clamp(weaponId,0,VoiceLimit)],"shots",.045f,1,.24f,true,position);}
+        public static void Shot(int weaponId,Vector3 position){Instance?.Play(ShotKeys[Mathf.Clamp(weaponId,0,ShotKeys.Length-1)],"shots",.045f,1,.24f,true,position);}
         public static void Impact(CannonElement element,Vector3 position){Instance?.Play(ImpactKeys[Mathf.Clamp((int)element,0,4)],"impacts",.075f,1,.18f,true,position);}
         public static void Monster(string role,Vector3 position){Instance?.Play(role=="Tank"?"monsterTank":role=="Healer"?"monsterHealer":role=="Booster"?"monsterBooster":"monsterRaider","monsters",1.1f,0,.21f,true,position);}
         public static void Death(Vector3 position){Instance?.Play("death","deaths",.15f,2,.2f,true,position);}

@@ -75,9 +75,9 @@ namespace Fortress.CameraSystem
         private float CalculateTargetSize()
         {
             float requested = settings.GetTargetSize(fortressBounds.Radius);
-            ArsenalTerritory arsenal = ArsenalTerritory.Instance;
-            if (arsenal == null) return requested;
-            Bounds wanted = arsenal.WorldBounds;
+            ArsenalTerritory territory = ArsenalTerritory.Instance;
+            if (territory == null) return requested;
+            Bounds wanted = territory.WorldBounds;
             wanted.Encapsulate(fortressBounds.WorldBounds);
             float minDepth = float.PositiveInfinity;
             for (int ix = 0; ix < 2; ix++)

@@ -269,7 +269,7 @@ namespace Fortress.Audio
             public void Next()
             {
                 state ^= state << 13; state ^= state >> 17; state ^= state << 5;
-                double white = state / 4294967295.0 * 2.0 - 1.0;
+                double white = state / (double)uint.MaxValue * 2.0 - 1.0;
                 low += .075 * (white - low); mid += .38 * (white - mid);
                 Low = low * 2.5; Mid = (mid - low) * 1.7; High = (white - mid) * .72;
             }

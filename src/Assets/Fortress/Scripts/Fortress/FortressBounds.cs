@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Fortress.CameraSystem
 {
     /// <summary>
-    /// Cheap fortress silhouette. V1 used lots of colliders; an XZ bounding box is enough
+    /// Cheap fortress silhouette: an XZ bounding box is enough
     /// for stable orbiting, pinch-zoom limits and target smoothing.
     /// </summary>
     public sealed class FortressBounds : MonoBehaviour
