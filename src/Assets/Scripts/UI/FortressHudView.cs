@@ -354,23 +354,23 @@ namespace Fortress.UI
 
         void SetOfferIcon(int slot, string title)
         {
-            var oldIcon = offerIcons[slot];
-            if (oldIcon == null) return;
-            oldIcon.RemoveFromClassList("offer-icon--cannon");
-            oldIcon.RemoveFromClassList("offer-icon--wall");
-            oldIcon.RemoveFromClassList("offer-icon--forge");
-            oldIcon.RemoveFromClassList("offer-icon--mortar");
-            oldIcon.RemoveFromClassList("offer-icon--flamethrower");
-            oldIcon.RemoveFromClassList("offer-icon--repair-shop");
-            oldIcon.RemoveFromClassList("offer-icon--foundation");
+            var icon = offerIcons[slot];
+            if (icon == null) return;
+            icon.RemoveFromClassList("offer-icon--cannon");
+            icon.RemoveFromClassList("offer-icon--wall");
+            icon.RemoveFromClassList("offer-icon--forge");
+            icon.RemoveFromClassList("offer-icon--mortar");
+            icon.RemoveFromClassList("offer-icon--flamethrower");
+            icon.RemoveFromClassList("offer-icon--repair-shop");
+            icon.RemoveFromClassList("offer-icon--foundation");
             var normalized = title?.Trim().ToLowerInvariant() ?? string.Empty;
-            if (normalized.Contains("wall")) oldIcon.AddToClassList("offer-icon--wall");
-            else if (normalized.Contains("forge")) oldIcon.AddToClassList("offer-icon--forge");
-            else if (normalized.Contains("mortar")) oldIcon.AddToClassList("offer-icon--mortar");
-            else if (normalized.Contains("flamethrower") || normalized.Contains("flame thrower")) oldIcon.AddToClassList("offer-icon--flamethrower");
-            else if (normalized.Contains("repair")) oldIcon.AddToClassList("offer-icon--repair-shop");
-            else if (normalized.Contains("foundation")) oldIcon.AddToClassList("offer-icon--foundation");
-            else oldIcon.AddToClassList("offer-icon--cannon");
+            if (normalized.Contains("wall")) icon.AddToClassList("offer-icon--wall");
+            else if (normalized.Contains("forge")) icon.AddToClassList("offer-icon--forge");
+            else if (normalized.Contains("mortar")) icon.AddToClassList("offer-icon--mortar");
+            else if (normalized.Contains("flamethrower") || normalized.Contains("flame thrower")) icon.AddToClassList("offer-icon--flamethrower");
+            else if (normalized.Contains("repair")) icon.AddToClassList("offer-icon--repair-shop");
+            else if (normalized.Contains("foundation")) icon.AddToClassList("offer-icon--foundation");
+            else icon.AddToClassList("offer-icon--cannon");
         }
 
         void SetWarningIcon(string archetype, string composition)

@@ -375,11 +375,11 @@ namespace Fortress.UI
             homeActions.Add(panel);
             MenuLabel(panel, $"УРОВЕНЬ {level}     ·     РЕКОРД {PlayerPrefs.GetInt("fortress.bestWave", 0)} ВОЛН", 10, Muted, 12, false);
 
-            bool maximum = unlockedWeapons >= 17;
+            bool maximum = unlockedWeapons >= WeaponCatalog.Count;
             int nextLevel = level < 3 ? 3 : level < 5 ? 5 : 7;
             int nextWeapon = level < 3 ? 5 : level < 5 ? 6 : 7;
-            int previousThreshold = (nextLevel - 1) * 3;
-            int currentThreshold = nextLevel == 3 ? 0 : (nextLevel - 3) * 3;
+            int nextThreshold = (nextLevel - 1) * 3;
+            int previousThreshold = nextLevel == 3 ? 0 : (nextLevel - 3) * 3;
             VisualElement unlockRow = new(); unlockRow.style.flexDirection=FlexDirection.Row; unlockRow.style.alignItems=Align.Center;
             unlockRow.Add(WeaponPortrait(maximum ? 16 : nextWeapon, 60));
             VisualElement copy = new(); copy.style.flexGrow=1; copy.style.flexBasis=0; unlockRow.Add(copy);
@@ -388,10 +388,10 @@ namespace Fortress.UI
             MenuLabel(copy, maximum ? "17 орудий. Найди свою комбинацию." : WeaponCatalog.Get(nextWeapon).Title + " и новые орудия", maximum ? 11 : 14, Cream, 4, true);
             if (!maximum)
             {
-                MenuLabel(copy, $"Ещё {Mathf.Max(0, previousThreshold - waves)} отражённых волн · уровень {nextLevel}", 11, Muted, 6, false);
+                MenuLabel(copy, $"Ещё {Mathf.Max(0, nextThreshold - waves)} отражённых волн · уровень {nextLevel}", 11, Muted, 6, false);
                 VisualElement track = new(); track.style.height = 4; track.style.backgroundColor = new Color(.20f,.29f,.32f);
                 VisualElement fillValue = new(); fillValue.style.height = 4; fillValue.style.backgroundColor = Accent;
-                fillValue.style.width = Length.Percent(Mathf.Clamp01((float)(waves - currentThreshold) / Mathf.Max(1, previousThreshold - currentThreshold)) * 100f);
+                fillValue.style.width = Length.Percent(Mathf.Clamp01((float)(waves - previousThreshold) / Mathf.Max(1, nextThreshold - previousThreshold)) * 100f);
                 track.Add(fillValue); copy.Add(track);
             }
         }

@@ -29,7 +29,7 @@ namespace Fortress.UI
         {
             GameManager game = GameManager.Instance;
             WaveManager waves = Object.FindAnyObjectByType<WaveManager>();
-            Fortress.Core.RunEconomy economy = Object.FindAnyObjectByType<Fortress.Core.RunEconomy>();
+            RunEconomy economy = Object.FindAnyObjectByType<RunEconomy>();
             ArsenalTerritory territory = ArsenalTerritory.Instance;
             Snapshot value = new Snapshot
             {

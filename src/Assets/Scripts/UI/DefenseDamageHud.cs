@@ -72,10 +72,10 @@ namespace Fortress.UI
         private void Refresh()
         {
             DefenseDamageStatistics.SyncWave();
-            bool visible = hud.ClassListContains("hud-root--building") || FortressTutorial.Instance?.IsActive == true;
-            foreach (string name in modals) { var modal = root.Q(name); if (modal != null && modal.resolvedStyle.display == DisplayStyle.Flex) visible = true; }
-            if (Core.GameManager.Instance == null) visible = true;
-            panel.style.display = visible ? DisplayStyle.None : DisplayStyle.Flex;
+            bool hidden = hud.ClassListContains("hud-root--building") || FortressTutorial.Instance?.IsActive == true;
+            foreach (string name in modals) { var modal = root.Q(name); if (modal != null && modal.resolvedStyle.display == DisplayStyle.Flex) hidden = true; }
+            if (Core.GameManager.Instance == null) hidden = true;
+            panel.style.display = hidden ? DisplayStyle.None : DisplayStyle.Flex;
             bool portrait = Screen.width < Screen.height, cramped = !portrait && Screen.height < 600;
             panel.style.left = cramped ? 120 : portrait ? 12 : 20;
             panel.style.bottom = cramped ? 116 : portrait ? 239 : 158;
