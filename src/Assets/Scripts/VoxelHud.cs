@@ -124,8 +124,8 @@ namespace Fortress.Voxel
             {
                 var element = (CannonElement)index;
                 var rank = forge.Rank(element);
-                descriptions[index].text = $"Уровень {rank} / 4   ·   Урон +{rank * 20}%   ·   Темп +{rank * 4}%";
-                upgrades[index].text = rank >= 4 ? "МАКСИМУМ" : $"УЛУЧШИТЬ  ·  {forge.Cost(element)} ◆   →   +20% урона / +4% темпа";
+                descriptions[index].text = $"Уровень {rank} / {VoxelBalance.Current.maxUpgradeRank}   ·   Урон +{rank * 20}%   ·   Темп +{rank * 4}%";
+                upgrades[index].text = rank >= VoxelBalance.Current.maxUpgradeRank ? "МАКСИМУМ" : $"УЛУЧШИТЬ  ·  {forge.Cost(element)} ◆   →   +20% урона / +4% темпа";
                 upgrades[index].SetEnabled(forge.CanUpgrade(element));
             }
         }
@@ -135,10 +135,10 @@ namespace Fortress.Voxel
             if (root == null || shop == null) return;
             if (GameManager.Instance != null && waves != null)
             {
-                var loop = GameManager.Instance;
-                speedToggle.text = $"×{loop.SpeedMultiplier}";
-                speedToggle.EnableInClassList("speed-active", loop.SpeedMultiplier == 2);
-                speedToggle.SetEnabled(loop.State == GameState.Running || loop.State == GameState.Paused);
+                var manager = GameManager.Instance;
+                speedToggle.text = $"×{manager.SpeedMultiplier}";
+                speedToggle.EnableInClassList("speed-active", manager.SpeedMultiplier == 2);
+                speedToggle.SetEnabled(manager.State == GameState.Running || manager.State == GameState.Paused);
                 skipBreak.SetEnabled(waves.CanStartNextWave);
                 skipBreak.text = waves.Phase == WavePhase.Preparing
                     ? waves.WaveNumber == 0 ? "Начать волну" : $"Начать раньше · +{waves.EarlyStartReward} лома"
@@ -178,7 +178,7 @@ namespace Fortress.Voxel
                 frontierGoal.tooltip = territory.ProgressText;
             }
             root.Q("hud-root").EnableInClassList("hud-root--building", shop.SelectedSlot >= 0);
-            for (var index = 0; index < 3; index++)
+            for (var index = 0; index < BuildingShop.SlotCount; index++)
             {
                 var offer = shop.GetOffer(index);
                 if (offer == null) continue;
@@ -275,12 +275,12 @@ namespace Fortress.Voxel
         }
         private void OpenPerkChoice()
         {
-            var loop = GameManager.Instance;
-            if (loop == null || (loop.State != GameState.Running && loop.State != GameState.Paused)) return;
+            var manager = GameManager.Instance;
+            if (manager == null || (manager.State != GameState.Running && manager.State != GameState.Paused)) return;
             shop.CancelSelection();
-            perkResume = loop.IsRunning;
+            perkResume = manager.IsRunning;
             perkOpened = true;
-            loop.SetPaused(true);
+            manager.SetPaused(true);
             perkModal.style.display = DisplayStyle.Flex;
             RefreshPerkChoice();
         }

@@ -47,9 +47,9 @@ namespace Fortress.Voxel
         {
             if (ChoicePending) return;
             int level = 1;
-            foreach (Building k in BuildingRegistry.Buildings)
-                if (k != null && k.TryGetComponent<VoxelBuilding>(out VoxelBuilding v) &&
-                    v.kind == VoxelBuildingKind.Cannon) level = Mathf.Max(level, v.Level);
+            foreach (Building building in BuildingRegistry.Buildings)
+                if (building != null && building.TryGetComponent<VoxelBuilding>(out VoxelBuilding voxel) &&
+                    voxel.kind == VoxelBuildingKind.Cannon) level = Mathf.Max(level, voxel.Level);
             if (level >= 3 && offered.Add(3)) OfferPair(FortressPerk.BlueprintReserve, FortressPerk.ForgeEfficiency);
             else if (level >= 5 && offered.Add(5)) OfferPair(FortressPerk.ForgeEfficiency, FortressPerk.Overcharge);
             else if (level >= 7 && offered.Add(7)) OfferPair(FortressPerk.Overcharge, FortressPerk.BlueprintReserve);

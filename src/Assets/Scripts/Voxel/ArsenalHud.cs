@@ -82,7 +82,7 @@ namespace Fortress.Voxel
                     var coordinates = field.Preview(i);
                     string detail = coordinates.Count == 6
                         ? "новая область · 6 клеток" : "предел координат";
-                    Button direction = new(() =>
+                    Button directionButton = new(() =>
                     {
                         this.direction = choice;
                         confirm.text = "ОТКРЫТЬ " + names[choice] + " · 6 КЛЕТОК · БЕСПЛАТНО";
@@ -91,8 +91,8 @@ namespace Fortress.Voxel
                     {
                         text = names[i] + "   ·   " + detail
                     };
-                    direction.SetEnabled(field.Pending > 0 && coordinates.Count == 6);
-                    list.Add(direction);
+                    directionButton.SetEnabled(field.Pending > 0 && coordinates.Count == 6);
+                    list.Add(directionButton);
                 }
                 confirm.text = "ВЫБЕРИТЕ НАПРАВЛЕНИЕ";
                 return;
@@ -104,8 +104,8 @@ namespace Fortress.Voxel
 
             foreach (Building building in BuildingRegistry.Buildings)
             {
-                if (building == null || !building.TryGetComponent(out VoxelBuilding shot)
-                    || shot.kind != VoxelBuildingKind.Cannon)
+                if (building == null || !building.TryGetComponent(out VoxelBuilding cannon)
+                    || cannon.kind != VoxelBuildingKind.Cannon)
                     continue;
 
                 CannonWreck wreck = building.GetComponent<CannonWreck>();
@@ -113,7 +113,7 @@ namespace Fortress.Voxel
                 {
                     Button repair = new(() => { wreck.TryRepair(); Refresh(); })
                     {
-                        text = $"{shot.Weapon.Title} · LV {shot.Level} · ПОЧИНИТЬ {wreck.RepairCost} лома"
+                        text = $"{cannon.Weapon.Title} · LV {cannon.Level} · ПОЧИНИТЬ {wreck.RepairCost} лома"
                     };
                     repair.tooltip = "Восстанавливает всё здоровье, сохраняет уровень и оружие. Во время волны ремонт недоступен.";
                     repair.SetEnabled(wreck.CanRepair && FindFirstObjectByType<RunEconomy>().CanAfford(wreck.RepairCost));
@@ -121,21 +121,21 @@ namespace Fortress.Voxel
                 }
                 else
                 {
-                    VoxelBuilding selected = shot;
+                    VoxelBuilding selected = cannon;
                     Button row = new(() =>
                     {
                         if (target == null || selected == target) { target = selected; donor = null; Refresh(); }
                         else { donor = selected; PreviewMerge(); }
-                    }) { text = Name(shot) };
-                    row.SetEnabled(target == null || shot == target || target.CanMerge(shot));
+                    }) { text = Name(cannon) };
+                    row.SetEnabled(target == null || cannon == target || target.CanMerge(cannon));
                     list.Add(row);
                 }
             }
             confirm.text = "РУЧНОЕ СЛИЯНИЕ · ВЫБЕРИТЕ ПАРУ";
         }
 
-        private static string PositionLabel(VoxelBuilding shot)
-            => shot.TryGetComponent(out BuildingStackMember stack) && stack.HeightLevel > 0
+        private static string PositionLabel(VoxelBuilding cannon)
+            => cannon.TryGetComponent(out BuildingStackMember stack) && stack.HeightLevel > 0
                 ? "на стене" : "на земле";
 
         private static string Name(VoxelBuilding v)

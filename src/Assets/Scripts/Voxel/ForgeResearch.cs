@@ -28,7 +28,7 @@ namespace Fortress.Voxel
         }
 
         public int[] CaptureCheckpoint() { return (int[])ranks.Clone(); }
-        public void RestoreCheckpoint(int[] values) { Array.Copy(values, ranks, 5); Refresh(); }
+        public void RestoreCheckpoint(int[] values) { Array.Copy(values, ranks, ranks.Length); Refresh(); }
 
         private void Awake() { Instance = this; economy = GetComponent<RunEconomy>(); }
         private void OnEnable() { BuildingRegistry.Changed += Refresh; }
@@ -42,7 +42,7 @@ namespace Fortress.Voxel
             ForgeCount = 0;
             foreach (Building building in BuildingRegistry.Buildings)
                 if (building != null && (building.Health == null || building.Health.IsAlive) &&
-                    building.TryGetComponent<VoxelBuilding>(out VoxelBuilding tower) && tower.kind == VoxelBuildingKind.Forge) ForgeCount++;
+                    building.TryGetComponent<VoxelBuilding>(out VoxelBuilding voxel) && voxel.kind == VoxelBuildingKind.Forge) ForgeCount++;
             Changed?.Invoke();
         }
 

@@ -15,7 +15,7 @@ namespace Fortress.Voxel
         private readonly Label[] cardDescriptions = new Label[8];
         private readonly Label[] cardPrices = new Label[8];
         private readonly Image[] cardIcons = new Image[8];
-        private readonly Texture2D[] upgradeIcons = new Texture2D[10];
+        private readonly Texture2D[] upgradeIcons = new Texture2D[SurvivorUpgrades.UpgradeCount];
         private static readonly Color Ink = new(.07f, .12f, .15f, .99f);
         private static readonly Color Cream = new(.92f, .95f, .94f);
         private static readonly Color Accent = new(.52f, .87f, .75f);
@@ -318,7 +318,7 @@ namespace Fortress.Voxel
                 int price = service.Cost(upgrade);
                 cardTitles[i].text = SurvivorUpgrades.Title(upgrade);
                 cardRanks[i].text = $"РАНГ {service.Rank(upgrade)} → " +
-                    $"{service.Rank(upgrade) + 1} / {20}";
+                    $"{service.Rank(upgrade) + 1} / {SurvivorUpgrades.MaximumRank}";
                 cardDescriptions[i].text = SurvivorUpgrades.Description(upgrade);
                 cardPrices[i].text = $"{price} металла" + (economy.Scrap < price
                     ? $" · не хватает {price - economy.Scrap}" : " · купить");

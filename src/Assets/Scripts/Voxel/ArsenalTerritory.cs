@@ -27,7 +27,7 @@ namespace Fortress.Voxel
         public int NextThreshold => Milestone(UnlockedRegions(maximum));
         public int RegionsOpened => spent;
         public string ProgressText => Pending > 0
-            ? $"Новая область · +6 клеток"
+            ? "Новая область · +6 клеток"
             : $"Следующая область: {maximum}/{NextThreshold}";
 
         public int Pending => Mathf.Max(0, UnlockedRegions(maximum) - spent);

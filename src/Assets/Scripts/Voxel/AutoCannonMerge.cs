@@ -95,9 +95,9 @@ namespace Fortress.Voxel
                     if (cannon == null || !cannon.isActiveAndEnabled ||
                         cannon.Level >= 10) continue;
                     var key = (int)cannon.Roll.Element * 10 + cannon.Level;
-                    if (candidates.TryGetValue(key, out var provider) && provider.CanMerge(cannon))
+                    if (candidates.TryGetValue(key, out var receiver) && receiver.CanMerge(cannon))
                     {
-                        if (!provider.Merge(cannon)) continue;
+                        if (!receiver.Merge(cannon)) continue;
                         merges++;
                         merged = true;
                         break;

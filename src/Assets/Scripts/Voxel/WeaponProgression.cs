@@ -58,24 +58,24 @@ namespace Fortress.Voxel
         public static WeaponSpec Get(int id) => specs[Mathf.Clamp(id, 0, specs.Length-1)];
         public static WeaponSpec For(int seed, CannonElement element)
         {
-            uint deterministic = unchecked((uint)seed + 0x9E3779B9u);
-            deterministic ^= deterministic >> 16; deterministic *= 0x85EBCA6Bu; deterministic ^= deterministic >> 13;
-            deterministic *= 0xC2B2AE35u; deterministic ^= deterministic >> 16;
+            uint hash = unchecked((uint)seed + 0x9E3779B9u);
+            hash ^= hash >> 16; hash *= 0x85EBCA6Bu; hash ^= hash >> 13;
+            hash *= 0xC2B2AE35u; hash ^= hash >> 16;
             int family = Mathf.Clamp((int)element, 0, families.Length - 1);
             int[] choices = families[family];
-            return specs[choices[(int)(deterministic % (uint)choices.Length)]];
+            return specs[choices[(int)(hash % (uint)choices.Length)]];
         }
 
         public static WeaponSpec ForUnlocked(int seed, CannonElement element)
         {
             int allowedFamilies = Mathf.Clamp(FortressProgression.Instance != null
                 ? FortressProgression.Instance.UnlockedWeaponFamilies : families.Length, 1, families.Length);
-            uint deterministic = unchecked((uint)seed + 0x9E3779B9u);
-            deterministic ^= deterministic >> 16; deterministic *= 0x85EBCA6Bu; deterministic ^= deterministic >> 13;
-            deterministic *= 0xC2B2AE35u; deterministic ^= deterministic >> 16;
+            uint hash = unchecked((uint)seed + 0x9E3779B9u);
+            hash ^= hash >> 16; hash *= 0x85EBCA6Bu; hash ^= hash >> 13;
+            hash *= 0xC2B2AE35u; hash ^= hash >> 16;
             int[] choices = families[Mathf.Clamp((int)element, 0, families.Length - 1)];
             int usable = Mathf.Min(allowedFamilies, choices.Length);
-            return specs[choices[(int)(deterministic % (uint)usable)]];
+            return specs[choices[(int)(hash % (uint)usable)]];
         }
     }
 

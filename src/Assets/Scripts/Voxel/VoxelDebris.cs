@@ -32,8 +32,8 @@ namespace Fortress.Voxel
         void Awake()
         {
             block = new MaterialPropertyBlock();
-            VoxelMesh seed = new VoxelMesh(1f); Color color = Color.white; seed.Set(0, 0, 0, color);
-            cube = seed.Bake("Debris cube");
+            VoxelMesh unit = new VoxelMesh(1f); unit.Set(0, 0, 0, Color.white);
+            cube = unit.Bake("Debris cube");
             remains = gameObject.AddComponent<VoxelRemains>();
             remains.Initialize(cube);
         }
