@@ -44,7 +44,7 @@ namespace Fortress.Voxel
                     case 3: FortressAudio.Death(position); break;
                     default: FortressAudio.Cue("ui"); break;
                 }
-                bounded &= audio.ActiveVoices is >= 0 and <= 16;
+                bounded &= audio.ActiveVoices is >= 0 and <= FortressAudio.VoiceLimit;
             }
             check(bounded, "512 mixed sound requests never exceed 16 active voices");
         }

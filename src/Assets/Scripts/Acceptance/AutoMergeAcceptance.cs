@@ -34,8 +34,8 @@ namespace Fortress.Voxel
             var prefab = UnityEngine.Object.FindAnyObjectByType<BuildingShop>().GetOffer(1).Prefab;
             VoxelBuilding Create(int index, int level = 1)
             {
-                var cell = new Vector3(20 + index * 2, index == 3 ? 2 : 0, 20);
-                var go = UnityEngine.Object.Instantiate(prefab, cell, Quaternion.identity);
+                var position = new Vector3(20 + index * 2, index == 3 ? 2 : 0, 20);
+                var go = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
                 fixtures.Add(go);
                 var voxel = go.GetComponent<VoxelBuilding>();
                 voxel.RestoreCheckpoint(new SavedBuilding

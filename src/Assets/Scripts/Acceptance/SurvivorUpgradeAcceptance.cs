@@ -16,10 +16,10 @@ namespace Fortress.Voxel
         public static void Run(Action<bool, string> check)
         {
             var upgrades = SurvivorUpgrades.Instance;
-            var manager = RunCheckpoint.Instance;
-            check(upgrades != null && manager.CaptureSnapshot(out _, out _),
+            var checkpoint = RunCheckpoint.Instance;
+            check(upgrades != null && checkpoint.CaptureSnapshot(out _, out _),
                 "Survivor upgrades start with a valid persistent run");
-            if (upgrades == null || !manager.CaptureSnapshot(out var original, out _)) return;
+            if (upgrades == null || !checkpoint.CaptureSnapshot(out var original, out _)) return;
 
             var scrapOwner = UnityEngine.Object.FindAnyObjectByType<RunEconomy>();
             var temporaryObjects = new List<GameObject>();
@@ -27,7 +27,7 @@ namespace Fortress.Voxel
             int[] allShopOffers = { 0, 1, 2, 3, 4, 5, 6, 7 };
             try
             {
-                upgrades.RestoreCheckpoint(new int[10], allShopOffers, 0, 0);
+                upgrades.RestoreCheckpoint(new int[SurvivorUpgrades.UpgradeCount], allShopOffers, 0, 0);
                 scrapOwner.RestoreCheckpoint(0, 1f);
                 check(!upgrades.BuyOffer(0) && !upgrades.Reroll() && scrapOwner.Scrap == 0,
                     "Unaffordable upgrades and rerolls do not change balance");
@@ -53,7 +53,7 @@ namespace Fortress.Voxel
                 check(inventoryDistinct && ownedOffers.Count == 8,
                     "Survivor shop presents eight distinct upgrades");
 
-                int[] maxRanks = new int[10];
+                int[] maxRanks = new int[SurvivorUpgrades.UpgradeCount];
                 for (int index = 0; index < maxRanks.Length; index++) maxRanks[index] = 1;
                 upgrades.RestoreCheckpoint(maxRanks, allShopOffers, 2, 0);
                 bool allowedSynergy =
@@ -63,10 +63,10 @@ namespace Fortress.Voxel
                     && upgrades.BountyMultiplier > 1f;
                 check(allowedSynergy,
                     "Attack and economy upgrades produce real gameplay modifiers");
-                check(manager.CaptureSnapshot(out var maxRankSnapshot, out var message),
+                check(checkpoint.CaptureSnapshot(out var maxRankSnapshot, out var message),
                     "Purchased survivor upgrades can be checkpointed: " + message);
-                upgrades.RestoreCheckpoint(new int[10], allShopOffers, 0, 0);
-                check(manager.RestoreSnapshot(JsonUtility.FromJson<RunCheckpointData>(
+                upgrades.RestoreCheckpoint(new int[SurvivorUpgrades.UpgradeCount], allShopOffers, 0, 0);
+                check(checkpoint.RestoreSnapshot(JsonUtility.FromJson<RunCheckpointData>(
                           JsonUtility.ToJson(maxRankSnapshot)), out message)
                       && upgrades.Rank(SurvivorUpgrade.Thorns) == 1
                       && upgrades.CaptureRerolls == 2,
@@ -74,38 +74,38 @@ namespace Fortress.Voxel
 
                 // A paid shop mutates only the saved survivor random stream. In
                 // particular it must leave the world stream bit-for-bit unchanged.
-                string before_reroll =
+                string beforeReroll =
                     JsonUtility.ToJson(UnityEngine.Random.state);
-                int before_stream = upgrades.CaptureRandomState;
+                int beforeStream = upgrades.CaptureRandomState;
                 check(upgrades.Reroll() &&
-                      JsonUtility.ToJson(UnityEngine.Random.state) == before_reroll,
+                      JsonUtility.ToJson(UnityEngine.Random.state) == beforeReroll,
                     "Paid survivor shop reroll does not consume the world random stream");
-                int[] before_checkpoint_reroll = upgrades.CaptureOffers();
-                int after_stream = upgrades.CaptureRandomState;
-                check(before_stream != 0 && after_stream != 0 && after_stream != before_stream,
+                int[] beforeCheckpointReroll = upgrades.CaptureOffers();
+                int afterStream = upgrades.CaptureRandomState;
+                check(beforeStream != 0 && afterStream != 0 && afterStream != beforeStream,
                     "Shop reroll advances its own nonzero random state");
-                check(manager.RestoreSnapshot(JsonUtility.FromJson<RunCheckpointData>(
+                check(checkpoint.RestoreSnapshot(JsonUtility.FromJson<RunCheckpointData>(
                           JsonUtility.ToJson(maxRankSnapshot)), out message),
                     "Checkpoint restores the exact survivor random stream: " + message);
                 // These draws represent unrelated world activity after loading.
                 for (int draw = 0; draw < 17; draw++) UnityEngine.Random.Range(0, int.MaxValue);
                 check(upgrades.Reroll() &&
-                      EqualOffers(before_checkpoint_reroll, upgrades.CaptureOffers()) &&
-                      upgrades.CaptureRandomState == after_stream,
+                      EqualOffers(beforeCheckpointReroll, upgrades.CaptureOffers()) &&
+                      upgrades.CaptureRandomState == afterStream,
                     "Restoring a serialized checkpoint reproduces the next reroll despite unrelated world RNG draws");
                 var legacyRandomData = JsonUtility.FromJson<RunCheckpointData>(
                     JsonUtility.ToJson(maxRankSnapshot));
                 legacyRandomData.survivorRandomState = 0;
-                check(manager.RestoreSnapshot(legacyRandomData, out message) &&
+                check(checkpoint.RestoreSnapshot(legacyRandomData, out message) &&
                       upgrades.Reroll(),
                     "Version 0.3.8 checkpoint initializes a migrated shop stream: " + message);
-                int[] migrated_reroll = upgrades.CaptureOffers();
-                int migrated_stream =
+                int[] migratedReroll = upgrades.CaptureOffers();
+                int migratedStream =
                     upgrades.CaptureRandomState;
-                check(manager.RestoreSnapshot(legacyRandomData, out message) &&
+                check(checkpoint.RestoreSnapshot(legacyRandomData, out message) &&
                       upgrades.Reroll() &&
-                      EqualOffers(migrated_reroll, upgrades.CaptureOffers()) &&
-                      migrated_stream == upgrades.CaptureRandomState,
+                      EqualOffers(migratedReroll, upgrades.CaptureOffers()) &&
+                      migratedStream == upgrades.CaptureRandomState,
                     "Legacy shop stream migration is deterministic across repeated loads");
 
                 var legacy = JsonUtility.FromJson<RunCheckpointData>(JsonUtility.ToJson(maxRankSnapshot));
@@ -113,15 +113,15 @@ namespace Fortress.Voxel
                 legacy.survivorOffers = null;
                 legacy.survivorRerolls = 0;
                 legacy.survivorRandomState = 0;
-                check(manager.RestoreSnapshot(legacy, out message)
+                check(checkpoint.RestoreSnapshot(legacy, out message)
                       && upgrades.Rank(SurvivorUpgrade.Thorns) == 0,
                     "Older checkpoints migrate with no purchased survivor upgrades");
                 maxRankSnapshot.survivorRanks[0] = -1;
-                check(!manager.ValidateSnapshot(maxRankSnapshot, out _),
+                check(!checkpoint.ValidateSnapshot(maxRankSnapshot, out _),
                     "Negative upgrade ranks are rejected");
                 maxRankSnapshot.survivorRanks[0] = 1;
                 maxRankSnapshot.survivorOffers[1] = maxRankSnapshot.survivorOffers[0];
-                check(!manager.ValidateSnapshot(maxRankSnapshot, out _),
+                check(!checkpoint.ValidateSnapshot(maxRankSnapshot, out _),
                     "Duplicate shop offers in a checkpoint are rejected");
 
                 testData = ScriptableObject.CreateInstance<EnemyData>();
@@ -140,17 +140,17 @@ namespace Fortress.Voxel
                         shop.CheckpointBuildingData(kind).Prefab,
                         new Vector3(42f + kind * 3f, 0f, 42f), Quaternion.identity);
                     temporaryObjects.Add(buildingObject);
-                    var building = buildingObject.GetComponent<Health>();
+                    var buildingHealth = buildingObject.GetComponent<Health>();
                     // Fixtures must establish their exact initial health.
-                    building.ResetHealth(100f);
-                    upgrades.RestoreCheckpoint(new int[10], allShopOffers, 0, 0);
-                    upgrades.ResolveAttack(enemy, building, 20f);
-                    float baseDamage = 100f - building.CurrentHealth;
-                    building.ResetHealth(100f);
+                    buildingHealth.ResetHealth(100f);
+                    upgrades.RestoreCheckpoint(new int[SurvivorUpgrades.UpgradeCount], allShopOffers, 0, 0);
+                    upgrades.ResolveAttack(enemy, buildingHealth, 20f);
+                    float baseDamage = 100f - buildingHealth.CurrentHealth;
+                    buildingHealth.ResetHealth(100f);
                     enemy.HealthComponent.ResetHealth(10000f);
 
                     upgrades.RestoreCheckpoint(maxRanks, allShopOffers, 0, 0);
-                    if (kind == 2)
+                    if (kind == (int)VoxelBuildingKind.Cannon)
                     {
                         // Offer combat stats must equal the exact primary turret,
                         // including survivor power and haste.
@@ -162,8 +162,8 @@ namespace Fortress.Voxel
                               && Mathf.Approximately(snapshot.Interval, cannon.Interval),
                             "Offer damage and interval match a real cannon with survivor power and haste");
                     }
-                    upgrades.ResolveAttack(enemy, building, 20f);
-                    check(building.CurrentHealth > 100f - baseDamage
+                    upgrades.ResolveAttack(enemy, buildingHealth, 20f);
+                    check(buildingHealth.CurrentHealth > 100f - baseDamage
                           && enemy.HealthComponent.CurrentHealth < 10000f,
                         "A bitten building receives mitigation and retaliates, kind " + kind);
                 }
@@ -172,9 +172,9 @@ namespace Fortress.Voxel
                     "Reactive poison and frost affect the attacking enemy");
 
                 // Stacked plating must never make structures invulnerable.
-                var offenseOnly = new int[10];
-                offenseOnly[1] = 20;
-                upgrades.RestoreCheckpoint(offenseOnly,
+                var maxPlating = new int[SurvivorUpgrades.UpgradeCount];
+                maxPlating[(int)SurvivorUpgrade.Plating] = SurvivorUpgrades.MaximumRank;
+                upgrades.RestoreCheckpoint(maxPlating,
                     new[] { 0, 8, 2, 3, 4, 5, 6, 7 }, 0, 0);
                 check(upgrades.IncomingDamageMultiplier >= 0.4f
                       && upgrades.IncomingDamageMultiplier < 1f,
@@ -218,7 +218,7 @@ namespace Fortress.Voxel
                     }
                 if (testData != null) UnityEngine.Object.Destroy(testData);
                 // Leave the original run.
-                check(manager.RestoreSnapshot(original, out var restoreMessage),
+                check(checkpoint.RestoreSnapshot(original, out var restoreMessage),
                     "Survivor acceptance restores the original run: " + restoreMessage);
             }
         }

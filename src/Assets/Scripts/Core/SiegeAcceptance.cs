@@ -21,9 +21,9 @@ namespace Fortress.Voxel
             check(exact.buildings[0].weaponId == 16, "Current checkpoint retains its explicit weapon identity");
 
             Vector2Int cell = new Vector2Int(50, 50);
-            GameObject support = Object.Instantiate(shop.CheckpointBuildingData(0).Prefab,
+            GameObject support = Object.Instantiate(shop.CheckpointBuildingData((int)VoxelBuildingKind.Wall).Prefab,
                 new Vector3(100f, 0f, 100f), Quaternion.identity);
-            GameObject cannon = Object.Instantiate(shop.CheckpointBuildingData(2).Prefab,
+            GameObject cannon = Object.Instantiate(shop.CheckpointBuildingData((int)VoxelBuildingKind.Cannon).Prefab,
                 new Vector3(100f, 1.65f, 100f), Quaternion.identity);
             try
             {

@@ -23,7 +23,7 @@ namespace Fortress.Voxel
             try
             {
                 foreach (Building building in BuildingRegistry.Buildings)
-                    if (building.TryGetComponent<VoxelBuilding>(out VoxelBuilding tower) && tower.kind == VoxelBuildingKind.Cannon)
+                    if (building.TryGetComponent<VoxelBuilding>(out VoxelBuilding voxel) && voxel.kind == VoxelBuildingKind.Cannon)
                     {
                         building.Health.TakeDamage(1000000f);
                         check(building.GetComponent<CannonWreck>()?.IsBroken == true, "Lethal damage retains cannon as wreck");
@@ -59,7 +59,7 @@ namespace Fortress.Voxel
 
                 HashSet<Color> colors = new HashSet<Color>();
                 foreach (EnemyRole role in Enum.GetValues(typeof(EnemyRole)))
-                    for (int part = 0; part < 10; part++)
+                    for (int part = 0; part < VoxelEnemyParts.VariantsPerPart; part++)
                         foreach (KeyValuePair<Vector3Int, Color> cell in VoxelEnemyParts.Build(new VoxelEnemyParts.Selection(part, 0, 0, 0), false, false, role).Cells)
                             colors.Add(cell.Value);
                 bool hasEmissive = false;

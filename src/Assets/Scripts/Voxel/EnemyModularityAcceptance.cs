@@ -10,11 +10,10 @@ namespace Fortress.Voxel
     {
         public static void Run(Action<bool, string> check)
         {
-            const int assemblyPowers = 10 * 10 * 10 * 10;
-            check(assemblyPowers == 10000, "Enemy modules: 10 heads × 10 bodies × 10 legs × 10 arms = 10,000 combinations");
+            check(VoxelEnemyParts.CombinationCount == 10000, "Enemy modules: 10 heads × 10 bodies × 10 legs × 10 arms = 10,000 combinations");
 
             UnityEngine.Random.State previous = UnityEngine.Random.state;
-            bool[,] uniqueSlots = new bool[4, 10];
+            bool[,] uniqueSlots = new bool[4, VoxelEnemyParts.VariantsPerPart];
             for (int seed = 0; seed < 1000; seed++)
             {
                 VoxelEnemyParts.Selection first = VoxelEnemyParts.Select(seed);
@@ -25,25 +24,25 @@ namespace Fortress.Voxel
             }
             bool coversEverySlot = true;
             for (int slot = 0; slot < 4; slot++)
-                for (int item = 0; item < 10; item++)
+                for (int item = 0; item < VoxelEnemyParts.VariantsPerPart; item++)
                     coversEverySlot &= uniqueSlots[slot, item];
             check(coversEverySlot, "Enemy seeds reach all 10 choices in each of four module slots");
 
             bool modulesDistinct = true, connected = true, badgesPresent = true;
             HashSet<int> observedCombinations = new HashSet<int>();
-            for (int head = 0; head < 10; head++)
-                for (int body = 0; body < 10; body++)
-                    for (int legs = 0; legs < 10; legs++)
-                        for (int arms = 0; arms < 10; arms++)
+            for (int head = 0; head < VoxelEnemyParts.VariantsPerPart; head++)
+                for (int body = 0; body < VoxelEnemyParts.VariantsPerPart; body++)
+                    for (int legs = 0; legs < VoxelEnemyParts.VariantsPerPart; legs++)
+                        for (int arms = 0; arms < VoxelEnemyParts.VariantsPerPart; arms++)
                             observedCombinations.Add(new VoxelEnemyParts.Selection(head, body, legs, arms).Combination);
-            check(observedCombinations.Count == assemblyPowers, "Enemy selection supports every independent module combination");
+            check(observedCombinations.Count == VoxelEnemyParts.CombinationCount, "Enemy selection supports every independent module combination");
 
             foreach (EnemyRole role in Enum.GetValues(typeof(EnemyRole)))
             {
                 for (int slot = 0; slot < 4; slot++)
                 {
                     HashSet<ulong> signatures = new HashSet<ulong>();
-                    for (int item = 0; item < 10; item++)
+                    for (int item = 0; item < VoxelEnemyParts.VariantsPerPart; item++)
                     {
                         var selection = new VoxelEnemyParts.Selection(slot == 0 ? item : 0, slot == 1 ? item : 0, slot == 2 ? item : 0, slot == 3 ? item : 0);
                         VoxelMesh mesh = VoxelEnemyParts.Build(selection, role == EnemyRole.Tank, false, role);
@@ -52,7 +51,7 @@ namespace Fortress.Voxel
                         connected &= Connected(mesh);
                         if (role != EnemyRole.Raider) badgesPresent &= mesh.Cells.TryGetValue(new Vector3Int(0, 17, 0), out Color badge) && badge.a > 1f;
                     }
-                    modulesDistinct &= signatures.Count == 10;
+                    modulesDistinct &= signatures.Count == VoxelEnemyParts.VariantsPerPart;
                 }
             }
             check(modulesDistinct, "All 40 enemy modules produce distinct voxel geometry/colours, including tank overlays");

@@ -188,12 +188,12 @@ namespace Fortress.Voxel
         void CountBuildings()
         {
             cannons = walls = forges = 0;
-            foreach (var registered in BuildingRegistry.Buildings)
-                if (registered && registered.TryGetComponent(out VoxelBuilding block))
+            foreach (var building in BuildingRegistry.Buildings)
+                if (building && building.TryGetComponent(out VoxelBuilding voxel))
                 {
-                    if (block.kind == VoxelBuildingKind.Cannon) { cannons++; maxLevel = Mathf.Max(maxLevel, block.Level); }
-                    else if (block.kind == VoxelBuildingKind.Wall) walls++;
-                    else if (block.kind == VoxelBuildingKind.Forge) forges++;
+                    if (voxel.kind == VoxelBuildingKind.Cannon) { cannons++; maxLevel = Mathf.Max(maxLevel, voxel.Level); }
+                    else if (voxel.kind == VoxelBuildingKind.Wall) walls++;
+                    else if (voxel.kind == VoxelBuildingKind.Forge) forges++;
                 }
         }
         void Completed(int wave) { completedWave = wave; Record(wave); }

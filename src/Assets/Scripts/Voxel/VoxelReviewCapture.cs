@@ -49,7 +49,7 @@ namespace Fortress.Voxel
         IEnumerator Start()
         {
             Application.runInBackground = true;
-            using var audioIndependence = AutoCannonMerge.Suspend();
+            using var mergeSuspension = AutoCannonMerge.Suspend();
             var arguments = Environment.GetCommandLineArgs();
             int outputArgument = Array.IndexOf(arguments, "--review-output");
             directory = outputArgument >= 0 ? arguments[outputArgument + 1] :
@@ -124,9 +124,9 @@ namespace Fortress.Voxel
             Check(!shop.TryReroll() && economy.Scrap == scrap, "Locked cannon prevents charged no-op reroll");
             shop.SetLocked(1, false);
             int rerollCost = shop.CurrentRerollCost;
-            int wallSeed = shop.GetOfferSeed(1);
+            int offerSeed = shop.GetOfferSeed(1);
             Check(shop.TryReroll() && economy.Scrap == scrap - rerollCost &&
-                  shop.GetOfferSeed(1) != wallSeed,
+                  shop.GetOfferSeed(1) != offerSeed,
                 "Reroll spends exact cost and changes seed");
             economy.Add(600);
             shop.SelectSlot(0);
@@ -340,7 +340,7 @@ namespace Fortress.Voxel
             for (int i = 0; i < 600; i++)
                 VoxelDebris.Emit(new Vector3(3 + (i % 10) * .08f, 1, -5),
                     Color.green, Vector3.up, .14f, .2f, true);
-            Check(VoxelDebris.ActiveCount <= 420,
+            Check(VoxelDebris.ActiveCount <= VoxelDebris.Capacity,
                 "Flying debris pool remains bounded under burst load");
             yield return new WaitForSecondsRealtime(3);
             Check(VoxelDebris.SettledCount == 628 && VoxelDebris.ActiveCount == 0,
@@ -411,8 +411,8 @@ namespace Fortress.Voxel
 
             JsonUtility.FromJsonOverwrite("{\"level\":5}", mergeBase);
             perks.Refresh();
-            Check(perks.Offer(out FortressPerk overID, out FortressPerk overNext) &&
-                  overID != overNext && !perks.Has(overID) && !perks.Has(overNext),
+            Check(perks.Offer(out FortressPerk firstAlternative, out FortressPerk secondAlternative) &&
+                  firstAlternative != secondAlternative && !perks.Has(firstAlternative) && !perks.Has(secondAlternative),
                 "Level 5 replaces owned perks with unowned alternatives");
             Check(perks.Choose(FortressPerk.Overcharge),
                 "Second milestone grants overcharge");
@@ -424,10 +424,10 @@ namespace Fortress.Voxel
                 "Merge preview includes active overcharge bonus");
             JsonUtility.FromJsonOverwrite("{\"level\":7}", mergeBase);
             perks.Refresh();
-            Check(perks.Offer(out FortressPerk uniqueID, out FortressPerk uniqueAgain) &&
-                  uniqueID == FortressPerk.BlueprintReserve && uniqueAgain == uniqueID,
+            Check(perks.Offer(out FortressPerk uniquePerk, out FortressPerk uniqueAgain) &&
+                  uniquePerk == FortressPerk.BlueprintReserve && uniqueAgain == uniquePerk,
                 "Level 7 offers only the remaining unique perk");
-            Check(perks.Choose(uniqueID) && !perks.ChoicePending &&
+            Check(perks.Choose(uniquePerk) && !perks.ChoicePending &&
                   perks.BlueprintReserve && perks.ForgeEfficiency && perks.Overcharge,
                 "Three milestones grant all three unique perks without repeat rewards");
             HealerAcceptance.Run(Check);
@@ -441,7 +441,7 @@ namespace Fortress.Voxel
             AudioAcceptance.Export(directory);
             SiegeAcceptance.Run(Check);
             VariantGallery.Capture(directory);
-            audioIndependence.Dispose();
+            mergeSuspension.Dispose();
             AutoMergeAcceptance.Run(Check);
 
             game.SetPaused(false);

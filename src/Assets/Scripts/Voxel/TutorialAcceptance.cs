@@ -76,7 +76,7 @@ namespace Fortress.Voxel
                 check(tutorial.IsActive, "Tutorial can be replayed explicitly");
                 RunCheckpointData disposable;
                 checkpoint.CaptureSnapshot(out disposable, out error);
-                SavedBuilding cannonData = System.Array.Find(disposable.buildings, b => b.kind == 2);
+                SavedBuilding cannonData = System.Array.Find(disposable.buildings, b => b.kind == (int)VoxelBuildingKind.Cannon);
                 cannonData.height = 0;
                 disposable.buildings = new[] { cannonData };
                 disposable.coreHealth = 300f;

@@ -65,9 +65,9 @@ namespace Fortress.Voxel
                 root = new GameObject("Enemy review gallery");
                 for (int profile = 0; profile < 20; profile++)
                 {
-                    GameObject part = VoxelEnemyParts.Build(137 + profile * 997, profile % 4 == 2, profile % 4 == 0, (EnemyRole)(profile % 4)).Attach(root.transform, "Enemy " + profile);
-                    part.transform.position = new Vector3(3000 + profile % 5 * 6f, 0f, 3015 - profile / 5 * 5f);
-                    part.transform.rotation = Quaternion.Euler(0f, 155f, 0f);
+                    GameObject enemy = VoxelEnemyParts.Build(137 + profile * 997, profile % 4 == 2, profile % 4 == 0, (EnemyRole)(profile % 4)).Attach(root.transform, "Enemy " + profile);
+                    enemy.transform.position = new Vector3(3000 + profile % 5 * 6f, 0f, 3015 - profile / 5 * 5f);
+                    enemy.transform.rotation = Quaternion.Euler(0f, 155f, 0f);
                 }
                 Save("enemy-gallery.png");
             }
