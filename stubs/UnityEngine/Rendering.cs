@@ -394,6 +394,7 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum ShadowCastingMode { Off, On }
 }
 

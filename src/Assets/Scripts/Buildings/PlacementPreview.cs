@@ -32,6 +32,6 @@ namespace Fortress.Buildings
         void ApplyGhostMaterial(GameObject instance)
         { if(ghostMaterial==null) ghostMaterial=CreateGhostMaterial(); foreach(var r in instance.GetComponentsInChildren<Renderer>(true)){r.sharedMaterial=ghostMaterial;r.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;r.receiveShadows=false;} }
         static Material CreateGhostMaterial()
-        { var shader=Shader.Find("Universal Render Pipeline/Unlit"); var material=new Material(shader!=null?shader:Shader.Find("Sprites/Default")); material.SetFloat("_Surface",1);material.SetFloat("_Blend",0);material.SetFloat("_ZWrite",0);material.SetFloat("_SrcBlend",5);material.SetFloat("_DstBlend",10);material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");material.DisableKeyword("_ALPHATEST_ON");material.renderQueue=(int)UnityEngine.Rendering.RenderQueue.Transparent; return material; }
+        { var shader=Shader.Find("Universal Render Pipeline/Unlit"); var material=new Material(shader!=null?shader:Shader.Find("Sprites/Default")); material.SetFloat("_Surface",1);material.SetFloat("_Blend",0);material.SetFloat("_ZWrite",0);material.SetFloat("_SrcBlend",(float)UnityEngine.Rendering.BlendMode.SrcAlpha);material.SetFloat("_DstBlend",(float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");material.DisableKeyword("_ALPHATEST_ON");material.renderQueue=(int)UnityEngine.Rendering.RenderQueue.Transparent; return material; }
     }
 }
