@@ -50,10 +50,10 @@ namespace Fortress.Voxel
             var receiverDamage = receiver.Damage;
             var weaponId = receiver.Weapon.Id;
             manager.SetPaused(true);
-            var service = manager.GetComponent<AutoCannonMerge>();
-            check(service.ResolvePending() == 0 && receiver.Level == 1, "Automatic merging waits while the game is paused");
+            var autoMerge = manager.GetComponent<AutoCannonMerge>();
+            check(autoMerge.ResolvePending() == 0 && receiver.Level == 1, "Automatic merging waits while the game is paused");
             manager.SetPaused(false);
-            check(service.ResolvePending() == 3 && receiver.Level == 3 && Mathf.Approximately(receiver.Damage, receiverDamage * 9),
+            check(autoMerge.ResolvePending() == 3 && receiver.Level == 3 && Mathf.Approximately(receiver.Damage, receiverDamage * 9),
                 "Automatic cascade combines four equal cannons into level 3 with ninefold damage");
             check(!a.gameObject.activeSelf && !b.gameObject.activeSelf && !c.gameObject.activeSelf &&
                   receiver.Weapon.Id == weaponId,
@@ -65,17 +65,17 @@ namespace Fortress.Voxel
             receiver.gameObject.SetActive(false);
             var level9 = Create(4, 9);
             Create(5, 9);
-            check(service.ResolvePending() == 1 && level9.Level == 10,
+            check(autoMerge.ResolvePending() == 1 && level9.Level == 10,
                 "Automatic merging reaches level 10");
             var atCap = Create(6, 10);
-            check(service.ResolvePending() == 0 && atCap.gameObject.activeSelf && !level9.CanMerge(atCap),
+            check(autoMerge.ResolvePending() == 0 && atCap.gameObject.activeSelf && !level9.CanMerge(atCap),
                 "Level 10 cannons remain separate at the level cap");
 
             // A broken cannon must not be merged.
             var repairedA = Create(7);
             var broken = Create(8);
             CannonWreck.Break(broken.GetComponent<Building>());
-            check(service.ResolvePending() == 0 && repairedA.Level == 1 && !repairedA.CanMerge(broken),
+            check(autoMerge.ResolvePending() == 0 && repairedA.Level == 1 && !repairedA.CanMerge(broken),
                 "Broken cannons cannot be consumed by automatic or manual merging");
             }
             finally

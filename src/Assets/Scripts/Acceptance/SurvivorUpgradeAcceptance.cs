@@ -21,29 +21,29 @@ namespace Fortress.Voxel
                 "Survivor upgrades start with a valid persistent run");
             if (upgrades == null || !checkpoint.CaptureSnapshot(out var original, out _)) return;
 
-            var scrapOwner = UnityEngine.Object.FindAnyObjectByType<RunEconomy>();
+            var economy = UnityEngine.Object.FindAnyObjectByType<RunEconomy>();
             var temporaryObjects = new List<GameObject>();
             EnemyData testData = null;
             int[] allShopOffers = { 0, 1, 2, 3, 4, 5, 6, 7 };
             try
             {
                 upgrades.RestoreCheckpoint(new int[SurvivorUpgrades.UpgradeCount], allShopOffers, 0, 0);
-                scrapOwner.RestoreCheckpoint(0, 1f);
-                check(!upgrades.BuyOffer(0) && !upgrades.Reroll() && scrapOwner.Scrap == 0,
+                economy.RestoreCheckpoint(0, 1f);
+                check(!upgrades.BuyOffer(0) && !upgrades.Reroll() && economy.Scrap == 0,
                     "Unaffordable upgrades and rerolls do not change balance");
                 check(!upgrades.BuyOffer(-1) && !upgrades.BuyOffer(8),
                     "Invalid upgrade slots cannot be purchased");
 
-                scrapOwner.Add(10_000);
-                int before = scrapOwner.Scrap;
+                economy.Add(10_000);
+                int before = economy.Scrap;
                 int cost = upgrades.Cost(SurvivorUpgrade.Thorns);
                 check(upgrades.BuyOffer(0) && upgrades.Rank(SurvivorUpgrade.Thorns) == 1 &&
-                      scrapOwner.Scrap == before - cost,
+                      economy.Scrap == before - cost,
                     "Buying thorns applies one rank and charges the displayed price");
 
-                before = scrapOwner.Scrap;
+                before = economy.Scrap;
                 cost = upgrades.RerollCost;
-                check(upgrades.Reroll() && scrapOwner.Scrap == before - cost &&
+                check(upgrades.Reroll() && economy.Scrap == before - cost &&
                       upgrades.RerollCost > cost,
                     "Shop reroll charges once and increases the next price");
                 var ownedOffers = new HashSet<int>();
@@ -204,8 +204,8 @@ namespace Fortress.Voxel
                 // its cap must leave no valid offer, Scrap charge or reroll.
                 var complete = new[] { 20, 20, 20, 20, 20, 20, 20, 20, 20, 20 };
                 upgrades.RestoreCheckpoint(complete, new[] { -1, -1, -1, -1, -1, -1, -1, -1 }, 0, 0);
-                before = scrapOwner.Scrap;
-                check(!upgrades.BuyOffer(0) && !upgrades.Reroll() && scrapOwner.Scrap == before,
+                before = economy.Scrap;
+                check(!upgrades.BuyOffer(0) && !upgrades.Reroll() && economy.Scrap == before,
                     "Completed upgrade catalog cannot charge for empty purchases or rerolls");
             }
             finally

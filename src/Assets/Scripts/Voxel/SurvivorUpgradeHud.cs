@@ -26,7 +26,7 @@ namespace Fortress.Voxel
         private VisualElement root, overlay, panel, grid;
         private Button opener, reroll;
         private Label summary, feedback;
-        private SurvivorUpgrades service;
+        private SurvivorUpgrades upgrades;
         private RunEconomy economy;
         private BuildingShop buildingShop;
         private bool opened;
@@ -55,10 +55,10 @@ namespace Fortress.Voxel
         {
             var document = GetComponent<UIDocument>();
             root = document != null ? document.rootVisualElement : null;
-            service = SurvivorUpgrades.Instance;
+            upgrades = SurvivorUpgrades.Instance;
             economy = FindFirstObjectByType<RunEconomy>();
             buildingShop = FindFirstObjectByType<BuildingShop>();
-            if (root == null || service == null || economy == null)
+            if (root == null || upgrades == null || economy == null)
             {
                 enabled = false;
                 return;
@@ -189,7 +189,7 @@ namespace Fortress.Voxel
             panel.Add(feedback);
             reroll = Button("", () =>
             {
-                feedback.text = service.Reroll()
+                feedback.text = upgrades.Reroll()
                     ? "Новые предложения готовы."
                     : "Недостаточно металла или все улучшения изучены.";
                 Refresh();
@@ -198,7 +198,7 @@ namespace Fortress.Voxel
             panel.Add(reroll);
             overlay.Add(panel);
             root.Add(overlay);
-            service.Changed += Refresh;
+            upgrades.Changed += Refresh;
             economy.ScrapChanged += MoneyChanged;
             root.RegisterCallback<GeometryChangedEvent>(_ => Layout());
             Layout();
@@ -285,9 +285,9 @@ namespace Fortress.Voxel
 
         private void Buy(int slot)
         {
-            var upgrade = service.GetOffer(slot);
-            feedback.text = service.BuyOffer(slot)
-                ? $"Получено: {SurvivorUpgrades.Title(upgrade)} · ранг {service.Rank(upgrade)}. Действует на весь рубеж."
+            var upgrade = upgrades.GetOffer(slot);
+            feedback.text = upgrades.BuyOffer(slot)
+                ? $"Получено: {SurvivorUpgrades.Title(upgrade)} · ранг {upgrades.Rank(upgrade)}. Действует на весь рубеж."
                 : "Недостаточно металла или предложение уже изучено.";
             Refresh();
         }
@@ -298,11 +298,11 @@ namespace Fortress.Voxel
         {
             if (summary == null) return;
             summary.text =
-                $"Металл: {economy.Scrap} · Урон ×{service.DamageMultiplier:0.##} · Темп ×{service.AttackSpeedMultiplier:0.##}\n" +
-                $"Доход +{service.IncomeBonus}/тик · Награда ×{service.BountyMultiplier:0.##} · Защита {(1f - service.IncomingDamageMultiplier) * 100:0}%";
+                $"Металл: {economy.Scrap} · Урон ×{upgrades.DamageMultiplier:0.##} · Темп ×{upgrades.AttackSpeedMultiplier:0.##}\n" +
+                $"Доход +{upgrades.IncomeBonus}/тик · Награда ×{upgrades.BountyMultiplier:0.##} · Защита {(1f - upgrades.IncomingDamageMultiplier) * 100:0}%";
             for (int i = 0; i < cards.Length; i++)
             {
-                var upgrade = service.GetOffer(i);
+                var upgrade = upgrades.GetOffer(i);
                 bool available = upgrade >= 0;
                 cards[i].SetEnabled(available);
                 if (!available)
@@ -315,10 +315,10 @@ namespace Fortress.Voxel
                     cards[i].tooltip = "Все доступные ранги получены.";
                     continue;
                 }
-                int price = service.Cost(upgrade);
+                int price = upgrades.Cost(upgrade);
                 cardTitles[i].text = SurvivorUpgrades.Title(upgrade);
-                cardRanks[i].text = $"РАНГ {service.Rank(upgrade)} → " +
-                    $"{service.Rank(upgrade) + 1} / {SurvivorUpgrades.MaximumRank}";
+                cardRanks[i].text = $"РАНГ {upgrades.Rank(upgrade)} → " +
+                    $"{upgrades.Rank(upgrade) + 1} / {SurvivorUpgrades.MaximumRank}";
                 cardDescriptions[i].text = SurvivorUpgrades.Description(upgrade);
                 cardPrices[i].text = $"{price} металла" + (economy.Scrap < price
                     ? $" · не хватает {price - economy.Scrap}" : " · купить");
@@ -327,13 +327,13 @@ namespace Fortress.Voxel
                 cardIcons[i].image = upgradeIcons[(int)upgrade];
                 cards[i].tooltip = $"{cardTitles[i].text}\n{cardRanks[i].text}\n{cardDescriptions[i].text}\n{cardPrices[i].text}";
             }
-            reroll.text = $"Обновить предложения · {service.RerollCost} металла";
-            reroll.style.color = new StyleColor(economy.Scrap >= service.RerollCost ? Accent : Cream);
+            reroll.text = $"Обновить предложения · {upgrades.RerollCost} металла";
+            reroll.style.color = new StyleColor(economy.Scrap >= upgrades.RerollCost ? Accent : Cream);
         }
 
         private void OnDestroy()
         {
-            if (service != null) service.Changed -= Refresh;
+            if (upgrades != null) upgrades.Changed -= Refresh;
             if (economy != null) economy.ScrapChanged -= MoneyChanged;
             if (opened) GameManager.Instance?.SetExternalPause("survivor-shop", false);
         }
