@@ -28,6 +28,17 @@ namespace Fortress.Tests
         {
             using var game = GameRun.Started();
             AutoMergeAcceptance.Run(GameRun.Check);
+
+            var inspector = GameRun.Find<BuildingInspector>();
+            Cannon(new Vector2Int(1, 1), 1001, 1);
+            game.Do("wait 0.2", "tapworld 2 0 2", "wait 0.2");
+            Assert.NotNull(inspector.Selected);
+            int cleared = 0;
+            inspector.SelectionChanged += snapshot => cleared++;
+            Cannon(new Vector2Int(-1, -1), 1001, 1);
+            game.Do("wait 0.2");
+            Assert.Equal(1, cleared);
+            Assert.True(ReferenceEquals(inspector.Selected, null));
         }
 
         [Fact]

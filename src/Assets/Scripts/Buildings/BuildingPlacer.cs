@@ -228,6 +228,8 @@ public partial class BuildingPlacer : MonoBehaviour
         if (building == null)
         {
             Debug.LogError($"[Fortress] У префаба '{selectedBuilding.DisplayName}' нет компонента Building.");
+            Destroy(instance);
+            economy?.Add(selectedBuilding.Price);
             return false;
         }
 

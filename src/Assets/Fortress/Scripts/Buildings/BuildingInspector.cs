@@ -30,14 +30,14 @@ namespace Fortress.Buildings
         {
             if (placer != null && placer.SelectedBuilding != null)
             {
-                if (selected != null)
+                if (!ReferenceEquals(selected, null))
                 {
                     Clear();
                 }
                 return;
             }
 
-            if (selected != null)
+            if (!ReferenceEquals(selected, null))
             {
                 RefreshSelectionVisual();
             }
@@ -73,7 +73,7 @@ namespace Fortress.Buildings
 
         public void Clear()
         {
-            if (selected == null)
+            if (ReferenceEquals(selected, null))
             {
                 return;
             }
@@ -89,12 +89,12 @@ namespace Fortress.Buildings
 
         void RefreshSelectionVisual()
         {
-            if (selected == null || preview == null)
+            if (ReferenceEquals(selected, null) || preview == null)
             {
                 return;
             }
 
-            if (!selected.isActiveAndEnabled)
+            if (selected == null || !selected.isActiveAndEnabled)
             {
                 Clear();
                 return;
