@@ -1,5 +1,6 @@
 using Fortress.Core;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Fortress.Tests
@@ -28,6 +29,17 @@ namespace Fortress.Tests
             Assert.Contains("140 ЛОМ", hud);
             Assert.True(GameManager.Instance.IsRunning);
             Assert.Equal(140, GameRun.Find<RunEconomy>().Scrap);
+
+            var view = GameRun.Find<Fortress.UI.FortressHudView>();
+            int selections = 0;
+            view.OfferSelected += slot => selections++;
+            foreach (var part in new MonoBehaviour[] { view, view.GetComponent<Fortress.UI.FortressHudGameBinding>() }) { part.enabled = false; part.enabled = true; }
+            game.Do("click offer-title-0", "wait 0.2");
+            Assert.Equal(1, selections);
+            Assert.Single(view.GetComponent<UIDocument>().rootVisualElement.Query<Label>("placement-hint").ToList());
+            var core = GameRun.Find<FortressCore>();
+            core.Health.TakeDamage(40f);
+            Assert.Contains($"core-health-text] {Mathf.CeilToInt(core.Health.CurrentHealth)} / ", game.Do("wait 0.2", "ui"));
         }
     }
 }

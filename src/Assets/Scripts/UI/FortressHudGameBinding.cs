@@ -21,15 +21,18 @@ namespace Fortress.UI
         private bool economySubscribed;
         private bool pauseSubscribed;
         private bool placementSubscribed;
+        private bool started;
 
         private void OnEnable()
         {
             hud = GetComponent<FortressHudView>();
             hud.RestartRequested += OnRestartRequested;
+            if (started) Connect();
         }
 
         private void Start()
         {
+            started = true;
             Connect();
         }
 

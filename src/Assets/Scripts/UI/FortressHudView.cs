@@ -19,6 +19,7 @@ namespace Fortress.UI
         readonly VisualElement[] offerIcons = new VisualElement[OfferCount];
         readonly Button[] lockButtons = new Button[OfferCount];
         readonly bool[] lockedOffers = new bool[OfferCount];
+        readonly EventCallback<ClickEvent>[] cardClicks = new EventCallback<ClickEvent>[OfferCount];
         VisualElement layoutRoot;
         Label placementHint;
         Vector2Int layoutSize;
@@ -82,7 +83,7 @@ namespace Fortress.UI
             {
                 int capturedSlot = slot;
                 var card = offerButtons[slot]?.parent.parent;
-                card?.RegisterCallback<ClickEvent>(evt =>
+                card?.RegisterCallback(cardClicks[slot] = evt =>
                 {
                     var clicked = evt.target as VisualElement;
                     while (clicked != null && clicked != card && !(clicked is Button)) clicked = clicked.parent;
@@ -96,6 +97,8 @@ namespace Fortress.UI
         void OnDisable()
         {
             document?.rootVisualElement?.UnregisterCallback<GeometryChangedEvent>(OnGeometryChanged);
+            for (int slot = 0; slot < OfferCount; slot++) offerButtons[slot]?.parent.parent?.UnregisterCallback(cardClicks[slot]);
+            placementHint?.RemoveFromHierarchy();
             Unbind();
         }
 
