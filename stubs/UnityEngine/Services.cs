@@ -57,7 +57,8 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static Rect safeArea => new Rect(0, 0, width, height);
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { Screen.width = width; Screen.height = height; }
+        public static FullScreenMode fullScreenMode { get; private set; } = FullScreenMode.Windowed;
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { Screen.width = width; Screen.height = height; fullScreenMode = fullscreenMode; }
     }
 
     public static class Random

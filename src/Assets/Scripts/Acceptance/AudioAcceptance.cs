@@ -39,7 +39,7 @@ namespace Fortress.Voxel
                 switch (i % 5)
                 {
                     case 0: FortressAudio.Shot(i % 17, position); break;
-                    case 1: FortressAudio.Impact((CannonElement)(i % 5), position); break;
+                    case 1: FortressAudio.Impact((CannonElement)(i / 5 % 5), position); break;
                     case 2: FortressAudio.Monster("Raider", position); break;
                     case 3: FortressAudio.Death(position); break;
                     default: FortressAudio.Cue("ui"); break;

@@ -19,6 +19,7 @@ namespace Fortress.Voxel
 
             var root = ui.GetComponent<UIDocument>().rootVisualElement;
             var oldSize = new Vector2Int(Screen.width, Screen.height);
+            var oldMode = Screen.fullScreenMode;
             bool wasPaused = GameManager.Instance.State == GameState.Paused;
             Vector2Int[] sizes =
             {
@@ -36,7 +37,7 @@ namespace Fortress.Voxel
 
                     var panel = root.Q("survivor-shop-panel");
                     var overlay = root.Q("survivor-overlay");
-                    check(panel != null && overlay.resolvedStyle.display == DisplayStyle.Flex
+                    check(panel != null && overlay != null && overlay.resolvedStyle.display == DisplayStyle.Flex
                           && GameManager.Instance.State == GameState.Paused,
                         $"Survivor shop {size.x}x{size.y}: opening pauses combat");
                     var panelBound = panel.worldBound;
@@ -76,7 +77,7 @@ namespace Fortress.Voxel
             finally
             {
                 ui.Close();
-                Screen.SetResolution(oldSize.x, oldSize.y, FullScreenMode.Windowed);
+                Screen.SetResolution(oldSize.x, oldSize.y, oldMode);
             }
             check(!wasPaused || GameManager.Instance.State == GameState.Paused,
                 "Closing the survivor shop preserves an existing manual pause");

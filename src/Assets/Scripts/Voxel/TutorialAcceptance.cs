@@ -20,11 +20,13 @@ namespace Fortress.Voxel
             if (tutorial == null) yield break;
             RunCheckpointData original;
             string error;
+            check(checkpoint.CaptureSnapshot(out original, out error), "Tutorial fixture starts from valid preparation: " + error);
             if (!checkpoint.CaptureSnapshot(out original, out error)) yield break;
             bool hadPreference = PlayerPrefs.HasKey("fortress.tutorial.v1");
             int seenPreference = PlayerPrefs.GetInt("fortress.tutorial.v1");
             bool wasPaused = GameManager.Instance.State == GameState.Paused;
             Vector2Int originalResolution = new Vector2Int(Screen.width, Screen.height);
+            FullScreenMode originalMode = Screen.fullScreenMode;
             try
             {
                 RunCheckpointData content = JsonUtility.FromJson<RunCheckpointData>(JsonUtility.ToJson(original));
@@ -98,7 +100,7 @@ namespace Fortress.Voxel
                 string ignored;
                 checkpoint.RestoreSnapshot(original, out ignored);
                 GameManager.Instance.SetPaused(wasPaused);
-                Screen.SetResolution(originalResolution.x, originalResolution.y, FullScreenMode.Windowed);
+                Screen.SetResolution(originalResolution.x, originalResolution.y, originalMode);
             }
         }
     }

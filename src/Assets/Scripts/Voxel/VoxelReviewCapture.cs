@@ -114,7 +114,7 @@ namespace Fortress.Voxel
                 if (roll.Damage != repeated.Damage || roll.Element != repeated.Element ||
                     roll.Damage / roll.Interval < expected.damage / expected.interval * 0.899f ||
                     roll.Damage / roll.Interval > expected.damage / expected.interval * 1.101f)
-                    throw new Exception("Seed/DPS invariant failed");
+                    Check(false, "Seed/DPS invariant failed");
             }
             Check(Array.TrueForAll(frequencies, n => n > 1800 && n < 2200),
                 "10,000 seeds: repeatable stats, DPS within ±10%, five balanced element frequencies");
