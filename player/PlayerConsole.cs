@@ -42,8 +42,9 @@ namespace Fortress.Player
                     Tap(() => Camera.main.WorldToScreenPoint(world));
                     break;
                 case "key":
-                    StandInInput.Enqueue(() => StandInInput.SetKey(words[1], true));
-                    StandInInput.Enqueue(() => StandInInput.SetKey(words[1], false));
+                    string key = words[1];
+                    StandInInput.Enqueue(() => StandInInput.SetKey(key, true));
+                    StandInInput.Enqueue(() => StandInInput.SetKey(key, false));
                     break;
                 case "hold":
                     int frames = Mathf.RoundToInt(Number(words, 2) / StandInRuntime.FrameStep);

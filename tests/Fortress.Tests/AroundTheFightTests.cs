@@ -146,6 +146,7 @@ namespace Fortress.Tests
             game.Do("click offer-action-0", "hold e 1", "tapworld 0 0 2", "wait 1.2");
             Assert.True(Vector3.Angle(before, camera.forward) > 30f);
             Assert.DoesNotContain(BuildingRegistry.Buildings, b => b.GetComponent<Fortress.Art.WallStackVisual>() != null);
+            Assert.Equal("bad arguments: key" + Environment.NewLine, game.Do("key", "wait 0.1"));
 
             var zoom = GameRun.Find<DynamicFortressCamera>();
             float size = zoom.TargetSize;
