@@ -20,8 +20,9 @@ namespace Fortress.Voxel
             if (tutorial == null) yield break;
             RunCheckpointData original;
             string error;
-            check(checkpoint.CaptureSnapshot(out original, out error), "Tutorial fixture starts from valid preparation: " + error);
-            if (!checkpoint.CaptureSnapshot(out original, out error)) yield break;
+            bool captured = checkpoint.CaptureSnapshot(out original, out error);
+            check(captured, "Tutorial fixture starts from valid preparation: " + error);
+            if (!captured) yield break;
             bool hadPreference = PlayerPrefs.HasKey("fortress.tutorial.v1");
             int seenPreference = PlayerPrefs.GetInt("fortress.tutorial.v1");
             bool wasPaused = GameManager.Instance.State == GameState.Paused;
